@@ -21,8 +21,9 @@ namespace QuickClipboard
             CreateParams parameters = new CreateParams();
             parameters.Caption = "QuickClipboard.Listener";
             // A message-only window never shows and gets no broadcast messages, but can still
-            // receive the clipboard update notification.
-            parameters.Parent = NativeMethods.HWND_MESSAGE;
+            // receive the clipboard update notification. Mono's X11 backend takes only its own
+            // windows as parents, so there the listener is a hidden top-level window instead.
+            parameters.Parent = Environment.OSVersion.Platform == PlatformID.Unix ? IntPtr.Zero : NativeMethods.HWND_MESSAGE;
 
             CreateHandle(parameters);
 

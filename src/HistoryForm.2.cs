@@ -118,9 +118,9 @@ namespace QuickClipboard
             _updateIndicatorButton.Click += (sender, args) =>
             {
                 // The event is raised only when something has subscribed.
-                if (UpdateIndicatorClicked != null)
+                if (UpdateRequested != null)
                 {
-                    UpdateIndicatorClicked(this, EventArgs.Empty);
+                    UpdateRequested(this, EventArgs.Empty);
                 }
             };
 
@@ -619,9 +619,9 @@ namespace QuickClipboard
             _clearButton = CreateButton(_strings.ClearAll, 88, ButtonTone.Danger);
             _clearButton.Click += (sender, args) =>
             {
-                if (ClearAllRequested != null)
+                if (ClearRequested != null)
                 {
-                    ClearAllRequested(this, EventArgs.Empty);
+                    ClearRequested(this, EventArgs.Empty);
                 }
             };
             // This toggle expands or collapses the secondary action strip, and the arrow glyph
@@ -789,12 +789,12 @@ namespace QuickClipboard
             _pauseButton.AccessibleDescription = _strings.PauseRecording;
             _pauseButton.Click += (sender, args) =>
             {
-                if (PauseRequested != null)
+                if (PauseChangedRequested != null)
                 {
                     // The request carries the opposite of the current state. _paused is not
                     // changed here, so the button only reflects a new state once the handler
                     // applies it.
-                    PauseRequested(this, new PauseChangedEventArgs(!_paused));
+                    PauseChangedRequested(this, new PauseChangedEventArgs(!_paused));
                 }
             };
             Button exitButton = CreateNavigationButton(_strings.ExitApplication);
@@ -823,7 +823,7 @@ namespace QuickClipboard
             ShowPage(_historyPage, _historyNavButton, "history");
             KeyDown += HistoryFormKeyDown;
             // Closing from the title bar button or Alt+F4 only hides the window and raises
-            // BackgroundRequested, unless _allowClose is set. Other close reasons, such as Windows
+            // HiddenToTrayRequested, unless _allowClose is set. Other close reasons, such as Windows
             // shutting down or Application.Exit, are not cancelled.
             FormClosing += (sender, args) =>
             {
@@ -831,9 +831,9 @@ namespace QuickClipboard
                 {
                     args.Cancel = true;
                     Hide();
-                    if (BackgroundRequested != null)
+                    if (HiddenToTrayRequested != null)
                     {
-                        BackgroundRequested(this, EventArgs.Empty);
+                        HiddenToTrayRequested(this, EventArgs.Empty);
                     }
                 }
             };
@@ -841,7 +841,7 @@ namespace QuickClipboard
             {
                 // DeviceDpi is floored at 96 so that scale factors based on _layoutDpi never
                 // shrink below 1.
-                _layoutDpi = Math.Max(96, DeviceDpi);
+                _layoutDpi = Math.Max(96, UiTheme.GetDeviceDpi(this));
                 // Centred windows are moved fully onto the working area. A manual start position
                 // keeps its given place while still being constrained.
                 ConstrainToWorkingArea(StartPosition != FormStartPosition.Manual);
@@ -863,7 +863,7 @@ namespace QuickClipboard
             // Size changes only queue a refresh here. The full layout runs when the queued refresh
             // fires, and directly on ResizeEnd.
             SizeChanged += (sender, args) => QueueResponsiveLayoutRefresh();
-            DpiChanged += HistoryFormDpiChanged;
+            WatchDpiChanges();
 
             ResumeLayout(true);
             // The columns are sized after ResumeLayout so they use the list width produced by the

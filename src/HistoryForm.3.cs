@@ -841,7 +841,7 @@ namespace QuickClipboard
                 return;
             }
 
-            var handler = SequenceLockRequested;
+            var handler = SequenceLockChangedRequested;
             if (handler != null)
             {
                 // The form only requests the opposite lock state; the subscriber applies it and
@@ -884,7 +884,7 @@ namespace QuickClipboard
 
             // Nothing is reordered locally. The complete new unlocked order goes to the
             // subscriber.
-            var handler = HistoryOrderRequested;
+            var handler = HistoryOrderChangedRequested;
             if (handler != null)
             {
                 handler(this, new HistoryOrderChangedEventArgs(unlockedOrder));

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -234,7 +235,7 @@ namespace QuickClipboard
 
         private int GetHistoryVerticalScrollbarWidth()
         {
-            var dpi = (uint)Math.Max(96, _historyList.DeviceDpi);
+            var dpi = (uint)Math.Max(96, UiTheme.GetDeviceDpi(_historyList));
             try
             {
                 // Older Windows lacks GetSystemMetricsForDpi, and calling it then throws
@@ -247,6 +248,27 @@ namespace QuickClipboard
                 // example, 144 DPI gives round(25.5) = 26.
                 return Math.Max(SystemInformation.VerticalScrollBarWidth, (int)Math.Round(17d * dpi / 96d));
             }
+        }
+
+        /// <summary>
+        /// Mono's Windows Forms has no DpiChanged event; there the JIT refuses
+        /// SubscribeDpiChanged and the window keeps the DPI it started with.
+        /// </summary>
+        private void WatchDpiChanges()
+        {
+            try
+            {
+                SubscribeDpiChanged();
+            }
+            catch (TypeLoadException)
+            {
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void SubscribeDpiChanged()
+        {
+            DpiChanged += HistoryFormDpiChanged;
         }
 
         private void HistoryFormDpiChanged(object sender, DpiChangedEventArgs args)
@@ -336,7 +358,7 @@ namespace QuickClipboard
             var entry = GetSelectedEntry();
             // The handler is read once into a local, so the null check and the call use the same
             // value. Nothing is raised without a selection.
-            var handler = bc;
+            var handler = CopyRequested;
             if (entry != null && handler != null)
             {
                 handler(this, new HistoryEntryEventArgs(entry));
@@ -346,7 +368,7 @@ namespace QuickClipboard
         private void RaiseDeleteRequested()
         {
             var entry = GetSelectedEntry();
-            var handler = bd;
+            var handler = DeleteRequested;
             if (entry != null && handler != null)
             {
                 handler(this, new HistoryEntryEventArgs(entry));
@@ -356,7 +378,7 @@ namespace QuickClipboard
         private void RaiseSequenceChanged(int sequenceNumber)
         {
             var entry = GetSelectedEntry();
-            var handler = be;
+            var handler = SequenceNumberChangedRequested;
             if (entry != null && handler != null)
             {
                 handler(this, new SequenceNumberChangedEventArgs(entry, sequenceNumber));

@@ -95,7 +95,7 @@ namespace QuickClipboard
             // When a subscriber exists, it receives the values and this method leaves _settings
             // untouched. Only without a subscriber does the form apply, normalize and save the
             // settings itself.
-            EventHandler<AppSettingsChangedEventArgs> changed = AppSettingsChanged;
+            EventHandler<AppSettingsChangedEventArgs> changed = SettingsChangedRequested;
             if (changed != null)
             {
                 changed(this, new AppSettingsChangedEventArgs(maximumEntries, language, logoFile, theme));
@@ -319,7 +319,7 @@ namespace QuickClipboard
             // _paused itself.
             _pauseSettingsItem.Click += delegate
             {
-                EventHandler<PauseChangedEventArgs> changed = PauseChanged;
+                EventHandler<PauseChangedEventArgs> changed = PauseChangedRequested;
                 if (changed != null)
                 {
                     changed(this, new PauseChangedEventArgs(!_paused));
@@ -332,7 +332,7 @@ namespace QuickClipboard
             ConfigureSettingsMenuItem(_exitSettingsItem, true);
             _exitSettingsItem.Click += delegate
             {
-                EventHandler closing = ApplicationClosing;
+                EventHandler closing = ExitRequested;
                 if (closing != null) { closing(this, EventArgs.Empty); }
             };
 
@@ -536,7 +536,7 @@ namespace QuickClipboard
                     ShowStatus(_strings.SequenceOneCannotLock);
                     return;
                 }
-                EventHandler<SequenceLockChangedEventArgs> handler = SequenceLockChanged;
+                EventHandler<SequenceLockChangedEventArgs> handler = SequenceLockChangedRequested;
                 if (handler != null)
                 {
                     handler(this, new SequenceLockChangedEventArgs(entry, !entry.IsSequenceLocked));
@@ -564,7 +564,7 @@ namespace QuickClipboard
 
             // The read event is raised before the link opens, so the message counts as read even
             // if opening fails. A failure is only logged.
-            EventHandler<AppMessageChangedEventArgs> read = DesktopMessageReadRequested;
+            EventHandler<AppMessageChangedEventArgs> read = AppMessageClicked;
             if (read != null)
             { read(this, new AppMessageChangedEventArgs(message)); }
             try
@@ -866,7 +866,7 @@ namespace QuickClipboard
                     return;
                 }
 
-                EventHandler<HistoryOrderChangedEventArgs> changed = HistoryOrderChanged;
+                EventHandler<HistoryOrderChangedEventArgs> changed = HistoryOrderChangedRequested;
                 if (changed != null)
                 {
                     ClearInsertionMark();

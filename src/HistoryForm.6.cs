@@ -31,7 +31,7 @@ namespace QuickClipboard
             {
                 // Scales the logical radius from the 96 DPI base, so 8 becomes 12 at 144 DPI. The
                 // floor of 1 keeps the path valid when the radius is 0.
-                get { return Math.Max(1f, _cornerRadius * (DeviceDpi / 96f)); }
+                get { return Math.Max(1f, _cornerRadius * (UiTheme.GetDeviceDpi(this) / 96f)); }
             }
 
             protected override void OnPaint(PaintEventArgs args)
@@ -518,7 +518,7 @@ namespace QuickClipboard
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             // ListView/Graphics use 96 DPI as their logical pixel base even
             // when WinForms transforms the device context for high-DPI output.
-            float logicalPixel = Math.Max(1f, DeviceDpi / 96f);
+            float logicalPixel = Math.Max(1f, UiTheme.GetDeviceDpi(this) / 96f);
             // The shackle (top 58%) overlaps the body (from 42% down), so the arc joins the body
             // without a gap.
             RectangleF shackle = new RectangleF(
@@ -687,7 +687,7 @@ namespace QuickClipboard
         {
             // The handler is copied to a local before the null check, so an unsubscribe between
             // the check and the call cannot cause a null call.
-            EventHandler handler = bn;
+            EventHandler handler = OpenSettingsRequested;
             if (handler != null)
             {
                 handler(this, EventArgs.Empty);
@@ -882,7 +882,7 @@ namespace QuickClipboard
 
         private void HandlePasteAllClick(object sender, EventArgs args)
         {
-            EventHandler handler = bk;
+            EventHandler handler = PasteAllRequested;
             if (handler != null)
             {
                 handler(this, EventArgs.Empty);
@@ -926,7 +926,7 @@ namespace QuickClipboard
 
         private void PauseCapture(object sender, EventArgs args)
         {
-            EventHandler<PauseChangedEventArgs> handler = bi;
+            EventHandler<PauseChangedEventArgs> handler = PauseChangedRequested;
             if (handler != null)
             {
                 // Asks for the opposite of the current paused state. _paused itself is not changed
@@ -937,7 +937,7 @@ namespace QuickClipboard
 
         private void ClearAllEntries(object sender, EventArgs args)
         {
-            EventHandler handler = bl;
+            EventHandler handler = ClearRequested;
             if (handler != null)
             {
                 handler(this, EventArgs.Empty);
@@ -953,7 +953,7 @@ namespace QuickClipboard
                 // Cancels the close, hides the window, and then notifies subscribers.
                 args.Cancel = true;
                 Hide();
-                EventHandler handler = bm;
+                EventHandler handler = HiddenToTrayRequested;
                 if (handler != null)
                 {
                     handler(this, EventArgs.Empty);
@@ -964,7 +964,7 @@ namespace QuickClipboard
         private void HistoryFormShown(object sender, EventArgs args)
         {
             // The stored layout DPI is never below 96.
-            _layoutDpi = Math.Max(96, DeviceDpi);
+            _layoutDpi = Math.Max(96, UiTheme.GetDeviceDpi(this));
             ConstrainToWorkingArea(StartPosition != FormStartPosition.Manual);
             ApplyResponsiveLayout();
             ApplyWorkspaceSplitMetrics();

@@ -49,7 +49,7 @@ namespace QuickClipboard
                 }
 
                 args.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                float dpi = DeviceDpi / 96f;
+                float dpi = UiTheme.GetDeviceDpi(this) / 96f;
                 float cornerRadius = Math.Max(1f, _logicalCornerRadius * dpi);
                 // The shadow rectangle sits 2 px right and 3 px down (DPI-scaled) from the padded
                 // card area, so the shadow falls into the wider right and bottom padding.
@@ -417,7 +417,7 @@ namespace QuickClipboard
 
             private void DrawDownloadGlyph(Graphics graphics)
             {
-                float dpi = DeviceDpi / 96f;
+                float dpi = UiTheme.GetDeviceDpi(this) / 96f;
                 float x = ClientSize.Width / 2f;
                 float y = ClientSize.Height / 2f;
                 float stroke = Math.Max(1.4f, 1.65f * dpi);
@@ -456,7 +456,7 @@ namespace QuickClipboard
             {
                 base.OnPaint(args);
                 args.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                float dpi = DeviceDpi / 96f;
+                float dpi = UiTheme.GetDeviceDpi(this) / 96f;
                 float diameter = Math.Max(9f, 11.5f * dpi);
                 float stroke = Math.Max(1.25f, 1.55f * dpi);
                 // The handle reaches about 5 DPI units past the circle's box, so that width is

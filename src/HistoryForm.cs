@@ -119,7 +119,7 @@ namespace QuickClipboard
         private ToolStripMenuItem _compactModeItem;
         private ToolStripMenuItem _pauseSettingsItem;
         private ToolStripMenuItem _exitSettingsItem;
-        private readonly List<Button> _pageBackButtons;
+        private readonly List<Button> _pageBackButtons = new List<Button>();
         private IList<ClipboardEntry> _allEntries;
         private List<DisplayEntry> _displayEntries;
         private double _workspaceSplitRatio;
@@ -169,6 +169,8 @@ namespace QuickClipboard
         internal event EventHandler HiddenToTrayRequested;
         internal event EventHandler UpdateRequested;
         internal event EventHandler<AppMessageChangedEventArgs> AppMessageClicked;
+        internal event EventHandler PasteAllRequested;
+        internal event EventHandler OpenSettingsRequested;
 
         /// <summary>
         /// This overload passes a new AppSettings instance to the main constructor, so the form

@@ -6,6 +6,17 @@ using System.Threading;
 
 namespace QuickClipboard
 {
+    /// <summary>
+    /// Tells the caller of AddCopiedText why a text was not added, so a too large text can be
+    /// reported to the user while an empty one is passed over silently.
+    /// </summary>
+    internal enum AddEntryResult
+    {
+        Added,
+        IgnoredEmpty,
+        IgnoredTooLarge
+    }
+
     internal sealed class HistoryStore : IDisposable
     {
         internal event EventHandler Changed;

@@ -616,7 +616,7 @@ namespace QuickClipboard
 
         private int ScaleValue(int logicalValue)
         {
-            double scale = DeviceDpi / 96.0;
+            double scale = UiTheme.GetDeviceDpi(this) / 96.0;
             return Math.Max(1, (int)Math.Round(logicalValue * scale));
         }
 
