@@ -122,7 +122,7 @@ namespace QuickClipboard
         private readonly List<Button> _pageBackButtons = new List<Button>();
         private IList<ClipboardEntry> _allEntries;
         private List<DisplayEntry> _displayEntries;
-        private double _workspaceSplitRatio;
+        private double _workspaceSplitRatio = 0.61;
         private bool _applyingWorkspaceSplitMetrics;
         private bool _updatingHistoryColumns;
         private bool _rebuildingList;
@@ -145,7 +145,7 @@ namespace QuickClipboard
         private bool _paused;
         private bool _responsiveLayoutApplied;
         private bool _layoutRefreshQueued;
-        private int _layoutDpi;
+        private int _layoutDpi = 96;
         private string _currentPageKey;
         private string _pendingLogoPath;
         private Image _inlineLogoPreviewImage;
