@@ -74,7 +74,16 @@ namespace QuickClipboard
                     NativeMethods.RemoveClipboardFormatListener(Handle);
                 }
 
-                DestroyHandle();
+                // Mono's X11 backend cannot destroy a window that belongs to no control (it takes
+                // every window for a control's), so there the handle is only let go.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    ReleaseHandle();
+                }
+                else
+                {
+                    DestroyHandle();
+                }
             }
 
             AppLog.WriteDiagnostic(_registered ? "listener removed" : "listener window removed");

@@ -138,6 +138,8 @@ namespace QuickClipboard
             Controls.Add(_header);
 
             _toolTip = new ToolTip();
+            // The list is used beside other programs, mostly while it is not the active window.
+            _toolTip.ShowAlways = true;
             _numberClickTimer = new Timer();
             _numberClickTimer.Interval = SystemInformation.DoubleClickTime;
             _numberClickTimer.Tick += delegate

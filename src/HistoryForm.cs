@@ -120,8 +120,8 @@ namespace QuickClipboard
         private ToolStripMenuItem _pauseSettingsItem;
         private ToolStripMenuItem _exitSettingsItem;
         private readonly List<Button> _pageBackButtons = new List<Button>();
-        private IList<ClipboardEntry> _allEntries;
-        private List<DisplayEntry> _displayEntries;
+        private IList<ClipboardEntry> _allEntries = new List<ClipboardEntry>();
+        private List<DisplayEntry> _displayEntries = new List<DisplayEntry>();
         private double _workspaceSplitRatio = 0.61;
         private bool _applyingWorkspaceSplitMetrics;
         private bool _updatingHistoryColumns;

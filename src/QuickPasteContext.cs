@@ -223,9 +223,12 @@ namespace QuickClipboard {
                 // the digit is pressed must not shift which entry that digit picks.
                 _menuShortcutEntries = _shortcutEntries;
                 // Stop then Start restarts the 520 ms long-press countdown from this chord rather
-                // than continuing an earlier one.
-                _longPressTimer.Stop();
-                _longPressTimer.Start();
+                // than continuing an earlier one. The timer is started on the UI thread, because a
+                // hook that runs on another thread (as under Mono) would leave it never ticking.
+                Post(new MethodInvoker(delegate {
+                    _longPressTimer.Stop();
+                    _longPressTimer.Start();
+                }));
             };
             _keyboardHook.CopyChordStarted += delegate {
                 _copyChordStartedTick = Environment.TickCount;
@@ -235,9 +238,11 @@ namespace QuickClipboard {
                 _copyChordEntry = null;
                 _copyChordTracking = true;
                 _copyLockPendingOpen = false;
-                _copyLockWaitTimer.Stop();
-                _copyLongPressTimer.Stop();
-                _copyLongPressTimer.Start();
+                Post(new MethodInvoker(delegate {
+                    _copyLockWaitTimer.Stop();
+                    _copyLongPressTimer.Stop();
+                    _copyLongPressTimer.Start();
+                }));
             };
             _keyboardHook.CopyChordReleased += delegate {
                 _copyLongPressTimer.Stop();

@@ -97,23 +97,38 @@ namespace QuickClipboard
             return true;
         }
 
+        /// <summary>
+        /// Process.WaitForExit returns at once on Mono for a process that is not a child, so the
+        /// old process is looked up again until it is gone, for at most 30 seconds.
+        /// </summary>
         private static void WaitForExit(int processId)
         {
-            try
+            Stopwatch waited = Stopwatch.StartNew();
+            while (waited.ElapsedMilliseconds < 30000)
             {
-                using (Process process = Process.GetProcessById(processId))
+                try
                 {
-                    process.WaitForExit(30000);
+                    using (Process process = Process.GetProcessById(processId))
+                    {
+                        if (process.HasExited)
+                        {
+                            return;
+                        }
+                    }
                 }
+                catch (ArgumentException)
+                {
+                    // Already gone.
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    AppLog.Write("Failed to wait for the old process to exit.", ex);
+                    return;
+                }
+                Thread.Sleep(200);
             }
-            catch (ArgumentException)
-            {
-                // Already gone.
-            }
-            catch (Exception ex)
-            {
-                AppLog.Write("Failed to wait for the old process to exit.", ex);
-            }
+            AppLog.WriteDiagnostic("update install: old process still running after 30 s");
         }
 
         /// <summary>

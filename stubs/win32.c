@@ -10,10 +10,11 @@
  * What it does and doesn't do:
  * - Low-level hooks (WH_KEYBOARD_LL, WH_MOUSE_LL): keys and buttons come from XInput2 raw events on
  *   the root window, read by a thread of the stand-in's own with its own X connection, and are
- *   handed to the procedure as Windows virtual-key codes / mouse messages ON THAT THREAD, not on
- *   the thread that installed the hook (a Windows Forms timer started inside a procedure never
- *   ticks under Mono). X can't swallow input: a procedure returning 1 is NOT honoured, the focused
- *   window gets the key anyway. Keys this library sent with SendInput arrive flagged
+ *   handed to the procedure as Windows virtual-key codes / mouse messages ON A STAND-IN THREAD (a
+ *   short-lived one per event, one event at a time), not on the thread that installed the hook (a
+ *   Windows Forms timer started inside a procedure never ticks under Mono). X can't swallow input:
+ *   a procedure returning 1 is NOT honoured, the focused window gets the key anyway (and its
+ *   auto-repeat). Keys this library sent with SendInput arrive flagged
  *   LLKHF_INJECTED with the dwExtraInfo they were sent with; input of other programs (xdotool)
  *   arrives as physical. The same thread counts CLIPBOARD owner changes (XFixes) for
  *   GetClipboardSequenceNumber.
@@ -40,7 +41,6 @@
 #include <dlfcn.h>
 #include <errno.h>
 #include <pthread.h>
-#include <signal.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -212,12 +212,26 @@ static int take_sent(int keycode, int press, uintptr_t *extra)
     return found;
 }
 
-static void dispatch(int kind, intptr_t message, void *data)
+struct call { int kind; intptr_t message; void *data; };
+
+static void *call_procedures(void *argument)
 {
+    struct call *call = argument;
     pthread_mutex_lock(&hook_lock);
     for (int i = 0; i < 16; i++)
-        if (hooks[i].proc && hooks[i].kind == kind) hooks[i].proc(0, message, (intptr_t)data);
+        if (hooks[i].proc && hooks[i].kind == call->kind) hooks[i].proc(0, call->message, (intptr_t)call->data);
     pthread_mutex_unlock(&hook_lock);
+    return NULL;
+}
+
+/* Each event's procedures run on a short-lived thread, waited for: the runtime adopts a thread
+   that calls a managed procedure, and would wait at exit for one adopted thread that never leaves
+   XNextEvent. */
+static void dispatch(int kind, intptr_t message, void *data)
+{
+    struct call call = { kind, message, data };
+    pthread_t thread;
+    if (pthread_create(&thread, NULL, call_procedures, &call) == 0) pthread_join(thread, NULL);
 }
 
 static void on_key(Display *d, int keycode, int press, Time time)
@@ -304,13 +318,8 @@ static void start(void)
     XSync(d, False);
     event_dpy = d;
 
-    /* The thread must not take the program's signals (Mono uses some for itself). */
-    sigset_t all, previous;
-    sigfillset(&all);
-    pthread_sigmask(SIG_SETMASK, &all, &previous);
     pthread_t thread;
     started = pthread_create(&thread, NULL, event_loop, NULL) == 0;
-    pthread_sigmask(SIG_SETMASK, &previous, NULL);
     if (started) pthread_detach(thread);
 }
 

@@ -131,11 +131,13 @@ namespace QuickClipboard.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _folder);
             try
             {
-                using (Process old = Process.Start(new ProcessStartInfo("sleep", "1") { UseShellExecute = false }))
-                {
-                    Assert.True(UpdateInstaller.TryHandleCommandLine(new[] { "--install-update", target, old.Id.ToString() }));
-                    Assert.True(old.HasExited);
-                }
+                // As in a real update the old process is not a child of the installer: a shell
+                // starts it and leaves.
+                Process shell = Process.Start(new ProcessStartInfo("sh", "-c \"sleep 1 > /dev/null & echo $!\"") { UseShellExecute = false, RedirectStandardOutput = true });
+                int oldId = int.Parse(shell.StandardOutput.ReadLine());
+
+                Assert.True(UpdateInstaller.TryHandleCommandLine(new[] { "--install-update", target, oldId.ToString() }));
+                Assert.Throws<ArgumentException>(() => Process.GetProcessById(oldId));
                 Assert.Equal(File.ReadAllBytes(typeof(UpdateInstaller).Assembly.Location), File.ReadAllBytes(target));
                 Assert.True(WaitFor(() => File.Exists(startLog) && File.ReadAllText(startLog).Contains("application start")));
             }
