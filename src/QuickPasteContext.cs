@@ -616,12 +616,14 @@ namespace QuickClipboard {
                 }
             }
 
-            // Clipboard.SetText throws ExternalException while another process holds the
-            // clipboard; each tick retries, giving up after 12 failures, about 120 ms at the 10 ms
-            // interval.
+            // Writing the clipboard throws ExternalException while another process holds it;
+            // each tick retries, giving up after 12 failures, about 120 ms at the 10 ms interval.
+            // The text goes in as a plain string data object (the Unicode text format among
+            // others): under Mono, a clipboard once written through SetText can no longer read
+            // what other programs copy afterwards.
             if (!operation.ClipboardWritten) {
                 try {
-                    Clipboard.SetText(operation.Entry.Text, TextDataFormat.UnicodeText);
+                    Clipboard.SetDataObject(operation.Entry.Text, true);
                     operation.ClipboardWritten = true;
                     if (!operation.PasteAfterWrite) {
                         _history.Promote(operation.Entry);
