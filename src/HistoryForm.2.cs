@@ -662,9 +662,6 @@ namespace QuickClipboard
             _actionButtons.SizeChanged += (sender, args) => LayoutSecondaryActionStrip();
             _secondaryActionViewport.Controls.Add(_actionButtons);
             _secondaryActionViewport.Controls.Add(_actionOverflowFade);
-            _actionButtons.HandleCreated += (s0, a0) => AppLog.WriteDiagnostic("DBG FLP handle " + _actionButtons.Handle + " parent=" + (_actionButtons.Parent == null ? "null" : _actionButtons.Parent.IsHandleCreated + " " + _actionButtons.Parent.Handle) + " vis=" + _actionButtons.Visible + "\n" + Environment.StackTrace);
-            _secondaryActionViewport.HandleCreated += (s0, a0) => AppLog.WriteDiagnostic("DBG VP handle " + _secondaryActionViewport.Handle + " flpcreated=" + _actionButtons.IsHandleCreated + "\n" + Environment.StackTrace);
-            _clearButton.HandleCreated += (s0, a0) => AppLog.WriteDiagnostic("DBG clear handle " + _clearButton.Handle + "\n" + Environment.StackTrace);
 
             FlowLayoutPanel rightPrimaryActions = new FlowLayoutPanel();
             rightPrimaryActions.Anchor = AnchorStyles.Right;
