@@ -145,6 +145,10 @@ namespace QuickClipboard
                 return;
             }
 
+            // The strip's own size is held at the viewport's height, so its auto-sizing agrees
+            // with the size set below; otherwise the two resize it back and forth without end
+            // where size changes arrive late (Mono).
+            _actionButtons.MinimumSize = new Size(0, _secondaryActionViewport.ClientSize.Height);
             _actionButtons.PerformLayout();
             var idealSize = _actionButtons.GetPreferredSize(Size.Empty);
             idealSize.Width = Math.Max(1, idealSize.Width);

@@ -668,8 +668,11 @@ namespace QuickClipboard
         /// </summary>
         private static int ScaleControlRadius(Control control, int logicalRadius)
         {
-            // The graphics object is created and disposed on every call.
-            using (Graphics graphics = control.CreateGraphics())
+            // The graphics object is created and disposed on every call. It is the screen's, not
+            // the control's: the call runs from SizeChanged while the control is being added, and
+            // creating the control's window that early leaves Mono unable to move it into its
+            // parent later (the DPI is the same either way).
+            using (Graphics graphics = Graphics.FromHwnd(IntPtr.Zero))
             {
                 return Math.Max(1, (int)Math.Round(logicalRadius * (graphics.DpiX / 96f)));
             }

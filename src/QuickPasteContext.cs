@@ -619,11 +619,12 @@ namespace QuickClipboard {
             // Writing the clipboard throws ExternalException while another process holds it;
             // each tick retries, giving up after 12 failures, about 120 ms at the 10 ms interval.
             // The text goes in as a plain string data object (the Unicode text format among
-            // others): under Mono, a clipboard once written through SetText can no longer read
-            // what other programs copy afterwards.
+            // others). Under Mono, once the clipboard is written through SetText or a copied data
+            // object, it can no longer read what other programs copy afterwards, and a copied one
+            // is not served in time for the paste that follows, so there it is not copied.
             if (!operation.ClipboardWritten) {
                 try {
-                    Clipboard.SetDataObject(operation.Entry.Text, true);
+                    Clipboard.SetDataObject(operation.Entry.Text, Environment.OSVersion.Platform != PlatformID.Unix);
                     operation.ClipboardWritten = true;
                     if (!operation.PasteAfterWrite) {
                         _history.Promote(operation.Entry);
