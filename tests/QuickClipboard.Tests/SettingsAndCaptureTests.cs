@@ -125,5 +125,36 @@ namespace QuickClipboard.Tests
                 }
             }
         }
+
+        [Fact]
+        public void APausedServiceCapturesNothingAndResumingTakesTheCurrentText()
+        {
+            var clipboard = new FakeClipboard { Text = "while paused" };
+            var captured = new List<string>();
+            using (var capturedEvent = new ManualResetEventSlim())
+            using (var service = new ClipboardCaptureService(clipboard, clipboard, 2000, 50, new[] { 10 }, null))
+            {
+                service.TextCaptured += (sender, args) =>
+                {
+                    lock (captured)
+                    {
+                        captured.Add(args.Text);
+                    }
+                    capturedEvent.Set();
+                };
+                service.Enabled = false;
+                clipboard.Sequence = 2;
+                service.Request(2, "test");
+
+                Assert.False(capturedEvent.Wait(400));
+
+                service.Enabled = true;
+                Assert.True(capturedEvent.Wait(5000));
+                lock (captured)
+                {
+                    Assert.Equal(new[] { "while paused" }, captured);
+                }
+            }
+        }
     }
 }
