@@ -618,10 +618,10 @@ namespace QuickClipboard {
 
             // Writing the clipboard throws ExternalException while another process holds it;
             // each tick retries, giving up after 12 failures, about 120 ms at the 10 ms interval.
-            // The text goes in as a plain string data object (the Unicode text format among
-            // others). Under Mono, once the clipboard is written through SetText or a copied data
-            // object, it can no longer read what other programs copy afterwards, and a copied one
-            // is not served in time for the paste that follows, so there it is not copied.
+            // The text goes in as a plain string. Under Mono, a clipboard written through SetText
+            // or a DataObject can no longer read what other programs copy afterwards, and a string
+            // written with copy set is not served in time for the Ctrl+V sent right after it, so
+            // there it is written without copy.
             if (!operation.ClipboardWritten) {
                 try {
                     Clipboard.SetDataObject(operation.Entry.Text, Environment.OSVersion.Platform != PlatformID.Unix);
