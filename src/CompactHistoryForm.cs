@@ -221,24 +221,7 @@ namespace QuickClipboard
                 _appMessageBackground = null;
             }
 
-            if (message != null && message.BackgroundImageBytes != null && message.BackgroundImageBytes.Length > 0)
-            {
-                try
-                {
-                    // A copy is kept so the stream and the decoded image can go at once; an image
-                    // from Image.FromStream needs its stream for as long as it lives.
-                    using (var stream = new System.IO.MemoryStream(message.BackgroundImageBytes, false))
-                    using (var image = Image.FromStream(stream))
-                    {
-                        _appMessageBackground = new Bitmap(image);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    AppLog.Write("Desktop message background is invalid.", ex);
-                }
-            }
-
+            _appMessageBackground = HistoryForm.LoadAppMessageBackground(message);
             RebuildRows();
         }
 
@@ -842,7 +825,7 @@ namespace QuickClipboard
             }
             if (_appMessageBackground != null)
             {
-                DrawImageCover(graphics, _appMessageBackground, bounds);
+                HistoryForm.DrawImageCover(graphics, _appMessageBackground, bounds);
             }
 
             int linkWidth = message.LinkUri == null ? 0 : ScaleValue(52);
@@ -870,28 +853,6 @@ namespace QuickClipboard
                     }
                 }
             }
-        }
-
-        /// <summary>
-        /// Crops the image around its centre to the row's aspect ratio and stretches it, so the
-        /// row is filled with no letterboxing.
-        /// </summary>
-        private static void DrawImageCover(Graphics graphics, Image image, Rectangle destination)
-        {
-            float targetAspect = (float)destination.Width / Math.Max(1, destination.Height);
-            float imageAspect = (float)image.Width / Math.Max(1, image.Height);
-            RectangleF source;
-            if (imageAspect > targetAspect)
-            {
-                float width = image.Height * targetAspect;
-                source = new RectangleF((image.Width - width) / 2F, 0, width, image.Height);
-            }
-            else
-            {
-                float height = image.Width / targetAspect;
-                source = new RectangleF(0, (image.Height - height) / 2F, image.Width, height);
-            }
-            graphics.DrawImage(image, destination, source.X, source.Y, source.Width, source.Height, GraphicsUnit.Pixel);
         }
 
         private static StringFormat CreateTextFormat(StringAlignment alignment)

@@ -302,6 +302,16 @@ namespace QuickClipboard
                 _appMessageBackground = null;
             }
 
+            _appMessageBackground = LoadAppMessageBackground(message);
+            RebuildList();
+        }
+
+        /// <summary>
+        /// Shared with the compact list. Null when the message has no background image or it
+        /// cannot be decoded.
+        /// </summary>
+        internal static Image LoadAppMessageBackground(AppMessageContent message)
+        {
             if (message != null && message.BackgroundImageBytes != null && message.BackgroundImageBytes.Length > 0)
             {
                 try
@@ -312,7 +322,7 @@ namespace QuickClipboard
                     using (var stream = new System.IO.MemoryStream(message.BackgroundImageBytes, false))
                     using (var image = Image.FromStream(stream))
                     {
-                        _appMessageBackground = new Bitmap(image);
+                        return new Bitmap(image);
                     }
                 }
                 catch (Exception ex)
@@ -321,7 +331,7 @@ namespace QuickClipboard
                 }
             }
 
-            RebuildList();
+            return null;
         }
 
         internal void ShowStatus(string status)

@@ -403,7 +403,7 @@ namespace QuickClipboard
         /// so the destination is filled with no letterboxing. An image 400×100 drawn into 200×100
         /// uses source (100, 0, 200, 100).
         /// </summary>
-        private static void DrawImageCover(Graphics graphics, Image image, Rectangle destination)
+        internal static void DrawImageCover(Graphics graphics, Image image, Rectangle destination)
         {
             if (image == null || image.Width <= 0 || image.Height <= 0)
             {
