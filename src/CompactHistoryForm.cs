@@ -410,20 +410,7 @@ namespace QuickClipboard
         {
             base.OnSizeChanged(eventArgs);
             Invalidate();
-            if (Width <= 1 || Height <= 1)
-            {
-                return;
-            }
-
-            using (GraphicsPath path = UiTheme.CreateRoundedPath(new RectangleF(0F, 0F, Width, Height), ScaleValue(16)))
-            {
-                Region previousRegion = Region;
-                Region = new Region(path);
-                if (previousRegion != null)
-                {
-                    previousRegion.Dispose();
-                }
-            }
+            HistoryForm.ApplyRoundedRegion(this, ScaleValue(16));
         }
 
         /// <summary>

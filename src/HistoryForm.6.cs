@@ -578,7 +578,7 @@ namespace QuickClipboard
             };
         }
 
-        private static void ApplyRoundedRegion(Control control, int radius)
+        internal static void ApplyRoundedRegion(Control control, int radius)
         {
             if (control == null || control.Width <= 1 || control.Height <= 1)
             {

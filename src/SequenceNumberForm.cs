@@ -113,20 +113,7 @@ namespace QuickClipboard
         protected override void OnSizeChanged(EventArgs eventArgs)
         {
             base.OnSizeChanged(eventArgs);
-            if (Width <= 1 || Height <= 1)
-            {
-                return;
-            }
-
-            using (GraphicsPath path = UiTheme.CreateRoundedPath(new RectangleF(0F, 0F, Width, Height), ScaleValue(16)))
-            {
-                Region previousRegion = Region;
-                Region = new Region(path);
-                if (previousRegion != null)
-                {
-                    previousRegion.Dispose();
-                }
-            }
+            HistoryForm.ApplyRoundedRegion(this, ScaleValue(16));
         }
 
         protected override void Dispose(bool disposing)
