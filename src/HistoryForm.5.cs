@@ -169,21 +169,26 @@ namespace QuickClipboard
             // normalisation and the length + 1 step below.
             string[] lines = guide.Text.Replace("\r\n", "\n").Split('\n');
             int start = 0;
-            using (Font headingFont = UiTheme.CreateFont(11.0f, FontStyle.Bold))
-            using (Font bodyFont = UiTheme.CreateFont(9.8f, FontStyle.Regular))
+            // Mono's RichTextBox keeps these Font objects and measures with them when its handle
+            // is created, so they live as long as the box instead of only while formatting.
+            Font headingFont = UiTheme.CreateFont(11.0f, FontStyle.Bold);
+            Font bodyFont = UiTheme.CreateFont(9.8f, FontStyle.Regular);
+            guide.Disposed += delegate
             {
-                foreach (string line in lines)
-                {
-                    int length = line.Length;
-                    guide.Select(start, length);
-                    bool heading = !line.StartsWith("•", StringComparison.Ordinal);
-                    guide.SelectionFont = heading ? headingFont : bodyFont;
-                    guide.SelectionColor = heading ? UiTheme.Text : UiTheme.Muted;
-                    guide.SelectionIndent = heading ? 0 : 14;
-                    guide.SelectionHangingIndent = heading ? 0 : -10;
-                    guide.SelectionRightIndent = 12;
-                    start += length + 1;
-                }
+                headingFont.Dispose();
+                bodyFont.Dispose();
+            };
+            foreach (string line in lines)
+            {
+                int length = line.Length;
+                guide.Select(start, length);
+                bool heading = !line.StartsWith("•", StringComparison.Ordinal);
+                guide.SelectionFont = heading ? headingFont : bodyFont;
+                guide.SelectionColor = heading ? UiTheme.Text : UiTheme.Muted;
+                guide.SelectionIndent = heading ? 0 : 14;
+                guide.SelectionHangingIndent = heading ? 0 : -10;
+                guide.SelectionRightIndent = 12;
+                start += length + 1;
             }
             // Collapses the selection to the start so no text is left highlighted and the caret
             // starts at the top.

@@ -16,14 +16,14 @@ namespace QuickClipboard.Tests
                 .Invoke(control, new object[] { new KeyEventArgs(keys) });
         }
 
-        private static ListView FindList(Control parent)
+        private static T Find<T>(Control parent, Func<T, bool> match) where T : Control
         {
             foreach (Control child in parent.Controls)
             {
-                ListView list = child as ListView ?? FindList(child);
-                if (list != null)
+                T found = child is T && match((T)child) ? (T)child : Find(child, match);
+                if (found != null)
                 {
-                    return list;
+                    return found;
                 }
             }
             return null;
@@ -42,8 +42,9 @@ namespace QuickClipboard.Tests
             {
                 form.Show();
                 form.ShowHistory(entries);
-                ListView list = FindList(form);
+                ListView list = Find<ListView>(form, candidate => true);
                 list.Items[1].Selected = true;
+                RichTextBox guide = Find<RichTextBox>(form, box => box.AccessibleName == AppStrings.ForLanguage(AppSettings.DefaultLanguage).HelpCenter);
                 var copied = new List<ClipboardEntry>();
                 var deleted = new List<ClipboardEntry>();
                 var locks = new List<SequenceLockChangedEventArgs>();
@@ -66,6 +67,8 @@ namespace QuickClipboard.Tests
                 Assert.True(lockRequest.Locked);
                 Assert.Equal(new[] { "newest", "oldest", "middle" }, Assert.Single(orders).Select(entry => entry.Text));
                 Assert.Equal("help", form.CurrentPageKey);
+                // Opening the page creates the guide box's handle, which measures its formatted text.
+                Assert.True(guide.IsHandleCreated && guide.Visible);
                 form.CloseForExit();
             }
         }
