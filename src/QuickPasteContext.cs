@@ -625,6 +625,10 @@ namespace QuickClipboard {
             if (!operation.ClipboardWritten) {
                 try {
                     Clipboard.SetDataObject(operation.Entry.Text, Environment.OSVersion.Platform != PlatformID.Unix);
+                    // Under Mono the owner change can still wait in Mono's own X connection when the
+                    // Ctrl+V sent next reaches the server, and the target would paste the previous
+                    // text; reading the clipboard back is a round trip on that connection.
+                    if (Environment.OSVersion.Platform == PlatformID.Unix) Clipboard.ContainsText();
                     operation.ClipboardWritten = true;
                     if (!operation.PasteAfterWrite) {
                         _history.Promote(operation.Entry);

@@ -8,13 +8,17 @@
  * the program's folder before the system's; Mono's System.Drawing still loads the real one).
  *
  * What it does and doesn't do:
- * - Low-level hooks (WH_KEYBOARD_LL, WH_MOUSE_LL): keys and buttons come from XInput2 raw events on
- *   the root window, read by a thread of the stand-in's own with its own X connection, and are
- *   handed to the procedure as Windows virtual-key codes / mouse messages ON A STAND-IN THREAD (a
- *   short-lived one per event, one event at a time), not on the thread that installed the hook (a
- *   Windows Forms timer started inside a procedure never ticks under Mono). X can't swallow input:
- *   a procedure returning 1 is NOT honoured, the focused window gets the key anyway (and its
- *   auto-repeat). Keys this library sent with SendInput arrive flagged
+ * - Low-level hooks (WH_KEYBOARD_LL, WH_MOUSE_LL): key presses come from a synchronous passive grab
+ *   of every key on the root window, key releases and buttons from XInput2 raw events on it, read
+ *   by a thread of the stand-in's own with its own X connection, and are handed to the procedure
+ *   as Windows virtual-key codes / mouse messages ON A STAND-IN THREAD (a short-lived one per
+ *   event, one event at a time), not on the thread that installed the hook (a Windows Forms timer
+ *   started inside a procedure never ticks under Mono). As on Windows, a key press (first press or
+ *   auto-repeat) that a procedure answers non-zero never reaches the focused window; one answered 0
+ *   reaches it unchanged and in order. Not honoured: a non-zero answer for a key release (the
+ *   window gets the release of a press it never saw) or for a mouse event; a press made while
+ *   another client grabs the keyboard reaches the window without the procedures. Keys this
+ *   library sent with SendInput arrive flagged
  *   LLKHF_INJECTED with the dwExtraInfo they were sent with; input of other programs (xdotool)
  *   arrives as physical. The same thread counts CLIPBOARD owner changes (XFixes) for
  *   GetClipboardSequenceNumber.
@@ -212,14 +216,15 @@ static int take_sent(int keycode, int press, uintptr_t *extra)
     return found;
 }
 
-struct call { int kind; intptr_t message; void *data; };
+struct call { int kind; intptr_t message; void *data; intptr_t result; };
 
+/* As on Windows, a procedure that answers non-zero ends the chain and the answer stands. */
 static void *call_procedures(void *argument)
 {
     struct call *call = argument;
     pthread_mutex_lock(&hook_lock);
-    for (int i = 0; i < 16; i++)
-        if (hooks[i].proc && hooks[i].kind == call->kind) hooks[i].proc(0, call->message, (intptr_t)call->data);
+    for (int i = 0; i < 16 && !call->result; i++)
+        if (hooks[i].proc && hooks[i].kind == call->kind) call->result = hooks[i].proc(0, call->message, (intptr_t)call->data);
     pthread_mutex_unlock(&hook_lock);
     return NULL;
 }
@@ -227,14 +232,16 @@ static void *call_procedures(void *argument)
 /* Each event's procedures run on a short-lived thread, waited for: the runtime adopts a thread
    that calls a managed procedure, and would wait at exit for one adopted thread that never leaves
    XNextEvent. */
-static void dispatch(int kind, intptr_t message, void *data)
+static intptr_t dispatch(int kind, intptr_t message, void *data)
 {
-    struct call call = { kind, message, data };
+    struct call call = { kind, message, data, 0 };
     pthread_t thread;
     if (pthread_create(&thread, NULL, call_procedures, &call) == 0) pthread_join(thread, NULL);
+    return call.result;
 }
 
-static void on_key(Display *d, int keycode, int press, Time time)
+/* Returns the procedures' answer: non-zero swallows the key. */
+static intptr_t on_key(Display *d, int keycode, int press, Time time)
 {
     KBDLLHOOKSTRUCT k = { 0 };
     k.vkCode = (uint32_t)vk_of_keycode(d, keycode);
@@ -246,7 +253,7 @@ static void on_key(Display *d, int keycode, int press, Time time)
     if (alt) k.flags |= LLKHF_ALTDOWN;
     if (take_sent(keycode, press, &k.dwExtraInfo)) k.flags |= LLKHF_INJECTED;
     intptr_t message = (alt && !control) ? (press ? 0x0104 : 0x0105) : (press ? 0x0100 : 0x0101);
-    dispatch(WH_KEYBOARD_LL, message, &k);
+    return dispatch(WH_KEYBOARD_LL, message, &k);
 }
 
 static void on_button(Display *d, int button, int press, Time time)
@@ -272,13 +279,23 @@ static void *event_loop(void *unused)
     XEvent e;
     for (;;) {
         XNextEvent(event_dpy, &e);
-        if (e.type == fixes_event + XFixesSelectionNotify) {
+        if (e.type == KeyPress) {
+            /* The grab froze the keyboard at this press: a passed press is replayed to the focused
+               window as if there were no grab; a swallowed one is dropped and the grab let go at
+               once, so the next key is again frozen and decided on its own. */
+            if (on_key(event_dpy, (int)e.xkey.keycode, 1, e.xkey.time)) {
+                XAllowEvents(event_dpy, AsyncKeyboard, CurrentTime);
+                XUngrabKeyboard(event_dpy, CurrentTime);
+            } else {
+                XAllowEvents(event_dpy, ReplayKeyboard, CurrentTime);
+            }
+            XFlush(event_dpy);
+        } else if (e.type == fixes_event + XFixesSelectionNotify) {
             __atomic_add_fetch(&clipboard_sequence, 1, __ATOMIC_SEQ_CST);
         } else if (e.type == GenericEvent && e.xcookie.extension == xi_opcode &&
                    XGetEventData(event_dpy, &e.xcookie)) {
             XIRawEvent *raw = e.xcookie.data;
             switch (raw->evtype) {
-            case XI_RawKeyPress: on_key(event_dpy, raw->detail, 1, raw->time); break;
             case XI_RawKeyRelease: on_key(event_dpy, raw->detail, 0, raw->time); break;
             case XI_RawButtonPress: on_button(event_dpy, raw->detail, 1, raw->time); break;
             case XI_RawButtonRelease: on_button(event_dpy, raw->detail, 0, raw->time); break;
@@ -309,14 +326,18 @@ static void start(void)
     Window root = DefaultRootWindow(d);
     unsigned char bits[XIMaskLen(XI_LASTEVENT)] = { 0 };
     XIEventMask mask = { XIAllMasterDevices, sizeof bits, bits };
-    XISetMask(bits, XI_RawKeyPress);
     XISetMask(bits, XI_RawKeyRelease);
     XISetMask(bits, XI_RawButtonPress);
     XISetMask(bits, XI_RawButtonRelease);
     XISelectEvents(d, root, &mask, 1);
     XFixesSelectSelectionInput(d, root, XInternAtom(d, "CLIPBOARD", False), XFixesSetSelectionOwnerNotifyMask);
-    XSync(d, False);
+    /* Presses come from a synchronous passive grab of every key, so that each one waits for the
+       procedures' answer (see event_loop); releases come from the raw events. The error handler
+       goes in first: a key another client grabbed makes the grab fail with BadAccess. */
     event_dpy = d;
+    if (begin()) end();
+    XGrabKey(d, AnyKey, AnyModifier, root, False, GrabModeAsync, GrabModeSync);
+    XSync(d, False);
 
     pthread_t thread;
     started = pthread_create(&thread, NULL, event_loop, NULL) == 0;
