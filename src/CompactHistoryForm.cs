@@ -797,15 +797,7 @@ namespace QuickClipboard
         /// </summary>
         private void DrawAppMessageRow(Graphics graphics, Rectangle bounds, AppMessageContent message)
         {
-            Color color;
-            try
-            {
-                color = ColorTranslator.FromHtml(message.BackgroundColor);
-            }
-            catch
-            {
-                color = Color.FromArgb(138, 143, 152);
-            }
+            Color color = HistoryForm.ResolveAppMessageColor(message, Color.FromArgb(138, 143, 152));
             using (var brush = new SolidBrush(color))
             {
                 graphics.FillRectangle(brush, bounds);

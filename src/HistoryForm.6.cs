@@ -384,13 +384,16 @@ namespace QuickClipboard
             }
         }
 
-        private static Color ResolveAppMessageColor(AppMessageContent message, Color fallback)
+        internal static Color ResolveAppMessageColor(AppMessageContent message, Color fallback)
         {
             try
             {
-                // A null message falls back to the same grey as the fallback colour. Any exception
-                // from parsing a malformed colour string also returns the fallback.
-                return ColorTranslator.FromHtml(message == null ? "#8A8F98" : message.BackgroundColor);
+                // A null message, or one with no colour, falls back to the same grey as the
+                // fallback colour, because FromHtml returns an empty, transparent colour for an
+                // empty string. Any exception from parsing a malformed colour string also returns
+                // the fallback.
+                return ColorTranslator.FromHtml(
+                    message == null || string.IsNullOrEmpty(message.BackgroundColor) ? "#8A8F98" : message.BackgroundColor);
             }
             catch
             {

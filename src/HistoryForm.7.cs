@@ -406,7 +406,9 @@ namespace QuickClipboard
 
             private void AnimateTo(int logicalWidth)
             {
-                _targetWidth = logicalWidth;
+                // The width is given at 96 DPI and scaled like the rest of the window, so the pill
+                // keeps its scaled size and the scaled label fits when it expands.
+                _targetWidth = (int)Math.Round(logicalWidth * UiTheme.GetDeviceDpi(this) / 96f);
                 // Stopping before starting restarts the interval. The tick handler reads
                 // _targetWidth, so reversing hover mid-animation turns the animation around from
                 // the current width.

@@ -32,6 +32,7 @@ namespace QuickClipboard
         private readonly List<ClipboardEntry> _entries;
         private int _maximumEntries;
         private bool _disposed;
+        private bool _keepUnreadHistory;
         private long _changeVersion;
         private long _displaySnapshotVersion = -1;
         private List<QuickListEntry> _displaySnapshotCache;
@@ -53,7 +54,7 @@ namespace QuickClipboard
 
             _maximumEntries = AppSettings.NormalizeMaximumHistoryEntries(maximumEntries);
             _historyPath = Path.Combine(storageDirectory, "history.json");
-            _entries = LoadEntries(_historyPath, _maximumEntries);
+            _entries = LoadEntries(_historyPath, _maximumEntries, out _keepUnreadHistory);
             _saveTimer = new Timer(SaveTimerTick, null, Timeout.Infinite, Timeout.Infinite);
         }
 
@@ -731,10 +732,15 @@ namespace QuickClipboard
                     }
                 }
 
-                // An empty history removes the file instead of writing an empty list.
+                // An empty history removes the file instead of writing an empty list. A file that
+                // could not be read at start is not removed: it still holds the stored history.
                 if (snapshot.Count == 0)
                 {
-                    DeleteHistoryFileCore();
+                    if (!_keepUnreadHistory)
+                    {
+                        DeleteHistoryFileCore();
+                    }
+
                     return;
                 }
 
@@ -753,9 +759,11 @@ namespace QuickClipboard
 
                     if (File.Exists(_historyPath))
                     {
-                        string backupPath = _historyPath + ".bak";
+                        // The first save after an unreadable start keeps the old file as
+                        // history.json.unread instead of deleting it.
+                        string backupPath = _historyPath + (_keepUnreadHistory ? ".unread" : ".bak");
                         File.Replace(temporaryPath, _historyPath, backupPath, true);
-                        if (File.Exists(backupPath))
+                        if (!_keepUnreadHistory && File.Exists(backupPath))
                         {
                             File.Delete(backupPath);
                         }
@@ -764,6 +772,8 @@ namespace QuickClipboard
                     {
                         File.Move(temporaryPath, _historyPath);
                     }
+
+                    _keepUnreadHistory = false;
                 }
                 catch (Exception exception)
                 {
@@ -791,11 +801,13 @@ namespace QuickClipboard
         /// <summary>
         /// Entries that are null, empty or too long are dropped. Invalid numbers are cleared, and
         /// locks without a lockable number are lifted. A load failure is logged, and whatever was
-        /// read before the failure is kept.
+        /// read before the failure is kept; <paramref name="unread"/> then tells the store not to
+        /// overwrite or remove the file it could not read.
         /// </summary>
-        private static List<ClipboardEntry> LoadEntries(string path, int maximumEntries)
+        private static List<ClipboardEntry> LoadEntries(string path, int maximumEntries, out bool unread)
         {
             List<ClipboardEntry> entries = new List<ClipboardEntry>();
+            unread = false;
             if (!File.Exists(path))
             {
                 return entries;
@@ -863,6 +875,7 @@ namespace QuickClipboard
             catch (Exception exception)
             {
                 AppLog.Write("Failed to load clipboard history", exception);
+                unread = true;
             }
 
             return entries;

@@ -437,7 +437,9 @@ namespace QuickClipboard
                 {
                     CancelForAnotherKey(_state == SessionState.PendingV);
                 }
-                else if (virtualKey != NativeMethods.VK_CONTROL)
+                else if (virtualKey != NativeMethods.VK_CONTROL &&
+                    virtualKey != NativeMethods.VK_LCONTROL &&
+                    virtualKey != NativeMethods.VK_RCONTROL)
                 {
                     CancelForAnotherKey(_state == SessionState.PendingV);
                 }
