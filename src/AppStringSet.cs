@@ -112,7 +112,7 @@ namespace QuickClipboard
         internal string ClearSearchBeforeReordering { get; private set; }
         internal string LockedSequenceCannotEdit { get; private set; }
         internal string LockedSequenceConflict { get; private set; }
-        internal string SequenceOneCannotLock { get; private set; }
+        internal string SequenceNotLockable { get; private set; }
         internal string AutomaticSequence { get; private set; }
         /// <summary>
         /// {0} appears twice and both places receive the same argument; for example, 3 gives "Fix
@@ -260,9 +260,8 @@ namespace QuickClipboard
             ClearSearchBeforeReordering = "请先清空搜索内容，再长按拖动排序";
             LockedSequenceCannotEdit = "该序号已锁定，请先双击序号解除锁定后再修改";
             LockedSequenceConflict = "目标序号已锁定，请先双击对应序号解除锁定";
-            // The text names 0 and 1, even though the property name mentions only one, and it
-            // matches the guide text saying only 2–9 can be locked.
-            SequenceOneCannotLock = "序号 0 和 1 不支持锁定";
+            // The text matches the guide text saying only 2–9 can be locked.
+            SequenceNotLockable = "序号 0 和 1 不支持锁定";
             AutomaticSequence = "自动（对应数字未被占用时按最近排名 1–9）";
             FixedSequenceFormat = "固定为 {0}   （Ctrl+V+{0}）";
             StatusReady = string.Empty;
@@ -403,7 +402,7 @@ namespace QuickClipboard
             ClearSearchBeforeReordering = "Clear the search box before holding and dragging to reorder.";
             LockedSequenceCannotEdit = "This number is locked. Double-click it to unlock before editing.";
             LockedSequenceConflict = "The target number is locked. Double-click that number to unlock it first.";
-            SequenceOneCannotLock = "Numbers 0 and 1 cannot be locked.";
+            SequenceNotLockable = "Numbers 0 and 1 cannot be locked.";
             AutomaticSequence = "Automatic (use recent order 1–9 when available)";
             FixedSequenceFormat = "Fix as {0}   (Ctrl+V+{0})";
             StatusReady = string.Empty;

@@ -163,7 +163,7 @@ namespace QuickClipboard
         /// True when a message row sits right between the rows numbered 5 and 6, which is when the
         /// message counts as shown.
         /// </summary>
-        internal bool HasAppMessageBetweenFiveAndSixForDiagnostics
+        internal bool HasAppMessageBetweenFiveAndSix
         {
             get
             {

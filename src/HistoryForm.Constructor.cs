@@ -416,9 +416,9 @@ namespace QuickClipboard
             // A details-view ListView takes its row height from the small image list. This 1 px
             // wide image list, with a scaled height of 60, sets every history row's height without
             // drawing a visible image.
-            _historyRowHeight = new ImageList();
-            _historyRowHeight.ColorDepth = ColorDepth.Depth32Bit;
-            _historyRowHeight.ImageSize = new Size(1, ScaleValue(60));
+            _historyRowHeightImageList = new ImageList();
+            _historyRowHeightImageList.ColorDepth = ColorDepth.Depth32Bit;
+            _historyRowHeightImageList.ImageSize = new Size(1, ScaleValue(60));
             _historyList = new StableHistoryListView();
             _historyList.BackColor = UiTheme.Surface;
             _historyList.BorderStyle = BorderStyle.None;
@@ -434,7 +434,7 @@ namespace QuickClipboard
             _historyList.AllowDrop = true;
             _historyList.ShowItemToolTips = false;
             _historyList.AccessibleName = _strings.HistoryRecords;
-            _historyList.SmallImageList = _historyRowHeight;
+            _historyList.SmallImageList = _historyRowHeightImageList;
             _historyList.View = View.Details;
             // Both columns start 1 px wide. UpdateColumnWidths sizes them to the list after layout
             // and again on Load.
@@ -565,16 +565,16 @@ namespace QuickClipboard
             _actionBar.Dock = DockStyle.Bottom;
             _actionBar.Height = 76;
 
-            var actionCompactLayout = new TableLayoutPanel();
-            actionCompactLayout.BackColor = UiTheme.Background;
-            actionCompactLayout.ColumnCount = 3;
-            actionCompactLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            actionCompactLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            actionCompactLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            actionCompactLayout.Dock = DockStyle.Fill;
-            actionCompactLayout.Padding = new Padding(24, 0, 24, 0);
-            actionCompactLayout.RowCount = 1;
-            actionCompactLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+            var actionBarLayout = new TableLayoutPanel();
+            actionBarLayout.BackColor = UiTheme.Background;
+            actionBarLayout.ColumnCount = 3;
+            actionBarLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            actionBarLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
+            actionBarLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            actionBarLayout.Dock = DockStyle.Fill;
+            actionBarLayout.Padding = new Padding(24, 0, 24, 0);
+            actionBarLayout.RowCount = 1;
+            actionBarLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             _statusLabel = new Label();
             _statusLabel.AutoEllipsis = true;
             _statusLabel.Dock = DockStyle.Fill;
@@ -680,16 +680,16 @@ namespace QuickClipboard
             _actionAnimationTimer.Interval = 15;
             _actionAnimationTimer.Tick += ActionAnimationTimerTick;
             ApplySecondaryActionsVisibility();
-            actionCompactLayout.Controls.Add(leftPrimaryActions, 0, 0);
+            actionBarLayout.Controls.Add(leftPrimaryActions, 0, 0);
             Panel leftActionSurface = new Panel();
             leftActionSurface.BackColor = UiTheme.Background;
             leftActionSurface.Dock = DockStyle.Fill;
             leftActionSurface.Margin = Padding.Empty;
             leftActionSurface.Controls.Add(_statusLabel);
             leftActionSurface.Controls.Add(_secondaryActionViewport);
-            actionCompactLayout.Controls.Add(leftActionSurface, 1, 0);
-            actionCompactLayout.Controls.Add(rightPrimaryActions, 2, 0);
-            _actionBar.Controls.Add(actionCompactLayout);
+            actionBarLayout.Controls.Add(leftActionSurface, 1, 0);
+            actionBarLayout.Controls.Add(rightPrimaryActions, 2, 0);
+            _actionBar.Controls.Add(actionBarLayout);
 
             // The Fill-docked workspace is added first, so it docks last, after the header takes
             // the top and the action bar takes the bottom.

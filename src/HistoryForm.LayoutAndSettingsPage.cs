@@ -42,12 +42,12 @@ namespace QuickClipboard
         {
             // Reentry guard. The layout changes below can lead back here, and a nested call
             // returns at once. The finally block clears the flag even if a step throws.
-            if (_responsiveLayoutApplied || ClientSize.Width <= 0)
+            if (_applyingResponsiveLayout || ClientSize.Width <= 0)
             {
                 return;
             }
 
-            _responsiveLayoutApplied = true;
+            _applyingResponsiveLayout = true;
             try
             {
                 if (_workspaceSplit.Orientation != Orientation.Vertical)
@@ -67,7 +67,7 @@ namespace QuickClipboard
             }
             finally
             {
-                _responsiveLayoutApplied = false;
+                _applyingResponsiveLayout = false;
             }
         }
 
@@ -166,9 +166,9 @@ namespace QuickClipboard
             // While collapsed, the strip sits up to 14 logical px further right and slides left as
             // progress rises. At 144 DPI and progress 0.5, the offset is round(21 × 0.5) = 10,
             // since Math.Round rounds half to even.
-            var targetDirectionScreenOffset = (int)Math.Round(ScaleValue(14) * (1d - _actionExpansionProgress));
+            var slideOffset = (int)Math.Round(ScaleValue(14) * (1d - _actionExpansionProgress));
             _actionButtons.Location = new Point(
-                viewportWidth - idealSize.Width + targetDirectionScreenOffset,
+                viewportWidth - idealSize.Width + slideOffset,
                 0);
 
             // Every call creates a new Region. The previous one is disposed only after it has been
@@ -225,13 +225,13 @@ namespace QuickClipboard
 
         private bool NeedsHistoryVerticalScrollbar()
         {
-            if (_historyList == null || _historyRowHeight == null || _historyList.ClientSize.Height <= 0)
+            if (_historyList == null || _historyRowHeightImageList == null || _historyList.ClientSize.Height <= 0)
             {
                 return false;
             }
 
             var visibleHeight = Math.Max(1, _historyList.ClientSize.Height);
-            var rowHeight = Math.Max(1, _historyRowHeight.ImageSize.Height);
+            var rowHeight = Math.Max(1, _historyRowHeightImageList.ImageSize.Height);
             // Rows are as tall as the row image size. For example, 10 items × 60 px = 600 > 550
             // visible gives true. The method returns false until the list has a height.
             return _historyList.Items.Count * rowHeight > visibleHeight;
@@ -301,7 +301,7 @@ namespace QuickClipboard
                     UiTheme.ApplyWindowChrome(Handle);
                     if (!preservePixelScale)
                     {
-                        _historyRowHeight.ImageSize = new Size(1, ScaleValue(60));
+                        _historyRowHeightImageList.ImageSize = new Size(1, ScaleValue(60));
                     }
                     ApplyResponsiveLayout();
                     ApplyWorkspaceSplitMetrics();
@@ -627,10 +627,10 @@ namespace QuickClipboard
             return shell;
         }
 
-        private void AddInlineSettingRow(TableLayoutPanel form, int row, string labelText, Control input)
+        private void AddInlineSettingRow(TableLayoutPanel section, int row, string labelText, Control input)
         {
-            form.Controls.Add(CreateInlineSettingLabel(labelText), 0, row);
-            form.Controls.Add(input, 1, row);
+            section.Controls.Add(CreateInlineSettingLabel(labelText), 0, row);
+            section.Controls.Add(input, 1, row);
         }
 
         private Label CreateInlineSettingLabel(string text)

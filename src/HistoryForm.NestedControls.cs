@@ -49,13 +49,13 @@ namespace QuickClipboard
                 }
 
                 args.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                float dpi = UiTheme.GetDeviceDpi(this) / 96f;
-                float cornerRadius = Math.Max(1f, _logicalCornerRadius * dpi);
+                float scale = UiTheme.GetDeviceDpi(this) / 96f;
+                float cornerRadius = Math.Max(1f, _logicalCornerRadius * scale);
                 // The shadow rectangle sits 2 px right and 3 px down (DPI-scaled) from the padded
                 // card area, so the shadow falls into the wider right and bottom padding.
                 RectangleF cardRect = new RectangleF(
-                    Padding.Left + (2f * dpi),
-                    Padding.Top + (3f * dpi),
+                    Padding.Left + (2f * scale),
+                    Padding.Top + (3f * scale),
                     ClientSize.Width - Padding.Horizontal,
                     ClientSize.Height - Padding.Vertical);
                 Color shadowColor = UiTheme.IsDark
@@ -68,7 +68,7 @@ namespace QuickClipboard
                 // 29, and the light theme's 25 gives 4, 5, 6 and 8, with 3 as the floor.
                 for (int spread = 4; spread >= 1; spread--)
                 {
-                    float offset = spread * dpi;
+                    float offset = spread * scale;
                     RectangleF shadowRect = RectangleF.Inflate(cardRect, offset, offset);
                     int alpha = Math.Max(3, shadowColor.A / (spread + 2));
                     // The radius grows by the same offset as the rectangle, so each ring's corners
@@ -419,20 +419,20 @@ namespace QuickClipboard
 
             private void DrawDownloadGlyph(Graphics graphics)
             {
-                float dpi = UiTheme.GetDeviceDpi(this) / 96f;
+                float scale = UiTheme.GetDeviceDpi(this) / 96f;
                 float x = ClientSize.Width / 2f;
                 float y = ClientSize.Height / 2f;
-                float stroke = Math.Max(1.4f, 1.65f * dpi);
+                float stroke = Math.Max(1.4f, 1.65f * scale);
                 using (Pen pen = new Pen(Color.White, stroke))
                 {
                     pen.StartCap = LineCap.Round;
                     pen.EndCap = LineCap.Round;
-                    graphics.DrawLine(pen, x, y - (6f * dpi), x, y + (3f * dpi));
-                    graphics.DrawLine(pen, x - (3.5f * dpi), y, x, y + (3.5f * dpi));
-                    graphics.DrawLine(pen, x + (3.5f * dpi), y, x, y + (3.5f * dpi));
+                    graphics.DrawLine(pen, x, y - (6f * scale), x, y + (3f * scale));
+                    graphics.DrawLine(pen, x - (3.5f * scale), y, x, y + (3.5f * scale));
+                    graphics.DrawLine(pen, x + (3.5f * scale), y, x, y + (3.5f * scale));
                     // The arc spans 12° to 168°, the lower part of an ellipse, and forms a tray
                     // under the arrow.
-                    graphics.DrawArc(pen, x - (7f * dpi), y - (1f * dpi), 14f * dpi, 12f * dpi, 12f, 156f);
+                    graphics.DrawArc(pen, x - (7f * scale), y - (1f * scale), 14f * scale, 12f * scale, 12f, 156f);
                 }
             }
         }
@@ -458,15 +458,15 @@ namespace QuickClipboard
             {
                 base.OnPaint(args);
                 args.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                float dpi = UiTheme.GetDeviceDpi(this) / 96f;
-                float diameter = Math.Max(9f, 11.5f * dpi);
-                float stroke = Math.Max(1.25f, 1.55f * dpi);
+                float scale = UiTheme.GetDeviceDpi(this) / 96f;
+                float diameter = Math.Max(9f, 11.5f * scale);
+                float stroke = Math.Max(1.25f, 1.55f * scale);
                 // The handle reaches about 5 DPI units past the circle's box, so that width is
                 // removed before halving, which centers circle and handle together. At 96 DPI in a
                 // 34 px strip, the circle starts at 8.75. y is raised by one DPI unit to balance
                 // the handle's downward reach.
-                float x = Math.Max(1f, ((ClientSize.Width - diameter) - (5f * dpi)) / 2f);
-                float y = Math.Max(1f, ((ClientSize.Height - diameter) / 2f) - dpi);
+                float x = Math.Max(1f, ((ClientSize.Width - diameter) - (5f * scale)) / 2f);
+                float y = Math.Max(1f, ((ClientSize.Height - diameter) / 2f) - scale);
                 using (Pen pen = new Pen(UiTheme.Muted, stroke))
                 {
                     pen.StartCap = LineCap.Round;
@@ -474,10 +474,10 @@ namespace QuickClipboard
                     args.Graphics.DrawEllipse(pen, x, y, diameter, diameter);
                     args.Graphics.DrawLine(
                         pen,
-                        x + diameter - dpi,
-                        y + diameter - dpi,
-                        x + diameter + (4f * dpi),
-                        y + diameter + (4f * dpi));
+                        x + diameter - scale,
+                        y + diameter - scale,
+                        x + diameter + (4f * scale),
+                        y + diameter + (4f * scale));
                 }
             }
         }

@@ -538,7 +538,7 @@ namespace QuickClipboard
                 if (!entry.IsSequenceLocked && int.TryParse(hit.Item.Text, out displayNumber) &&
                     !SequenceNumbering.IsLockable(displayNumber))
                 {
-                    ShowStatus(_strings.SequenceOneCannotLock);
+                    ShowStatus(_strings.SequenceNotLockable);
                     return;
                 }
                 EventHandler<SequenceLockChangedEventArgs> handler = SequenceLockChangedRequested;

@@ -253,7 +253,7 @@ namespace QuickClipboard
             RebuildList();
         }
 
-        internal bool HasAppMessageBetweenFiveAndSixForDiagnostics
+        internal bool HasAppMessageBetweenFiveAndSix
         {
             get
             {
@@ -432,7 +432,7 @@ namespace QuickClipboard
                     _appMessageBackground = null;
                 }
                 _settingsMenu.Dispose();
-                _historyRowHeight.Dispose();
+                _historyRowHeightImageList.Dispose();
                 _surfaceBrush.Dispose();
                 _surfaceMutedBrush.Dispose();
                 _selectionBrush.Dispose();
@@ -534,14 +534,14 @@ namespace QuickClipboard
 
             string query = (_searchBox.Text ?? string.Empty).Trim();
             ClipboardEntry selectedEntry = GetSelectedEntry();
-            ClipboardEntry selectedAnchorEntry = null;
-            bool preserveSelectedAnchor = false;
+            ClipboardEntry topAnchorEntry = null;
+            bool restoreTopAnchor = false;
             // The top row's entry is remembered to restore the scroll position. This happens only
             // when the list was scrolled away from the first row.
             if (_historyList.TopItem != null)
             {
-                preserveSelectedAnchor = _historyList.TopItem.Index > 0;
-                selectedAnchorEntry = _historyList.TopItem.Tag as ClipboardEntry;
+                restoreTopAnchor = _historyList.TopItem.Index > 0;
+                topAnchorEntry = _historyList.TopItem.Tag as ClipboardEntry;
             }
 
             var shown = BuildShownEntries(query);
@@ -562,7 +562,7 @@ namespace QuickClipboard
                 return;
             }
 
-            ListViewItem selectedItem = null;
+            ListViewItem topAnchorItem = null;
             // The flag marks the list as mid-rebuild while rows are changing.
             _rebuildingList = true;
             _historyList.BeginUpdate();
@@ -602,9 +602,9 @@ namespace QuickClipboard
                     {
                         item.Focused = true;
                     }
-                    if (preserveSelectedAnchor && Object.ReferenceEquals(entry, selectedAnchorEntry))
+                    if (restoreTopAnchor && ReferenceEquals(entry, topAnchorEntry))
                     {
-                        selectedItem = item;
+                        topAnchorItem = item;
                     }
                 }
             }
@@ -614,9 +614,9 @@ namespace QuickClipboard
                 _rebuildingList = false;
             }
 
-            if (selectedItem != null && _historyList.Items.Count > 0)
+            if (topAnchorItem != null && _historyList.Items.Count > 0)
             {
-                _historyList.TopItem = selectedItem;
+                _historyList.TopItem = topAnchorItem;
             }
 
             // Only a change in the row count needs a full layout refresh;
@@ -652,16 +652,16 @@ namespace QuickClipboard
 
             string query = (_searchBox.Text ?? string.Empty).Trim();
             ClipboardEntry selectedEntry = GetSelectedEntry();
-            ClipboardEntry selectedAnchorEntry = null;
-            bool preserveSelectedAnchor = false;
+            ClipboardEntry topAnchorEntry = null;
+            bool restoreTopAnchor = false;
             if (_historyList.Items.Count > 0 && _historyList.TopItem != null)
             {
-                preserveSelectedAnchor = _historyList.TopItem.Index > 0;
-                selectedAnchorEntry = _historyList.TopItem.Tag as ClipboardEntry;
+                restoreTopAnchor = _historyList.TopItem.Index > 0;
+                topAnchorEntry = _historyList.TopItem.Tag as ClipboardEntry;
             }
             int previousCount = _historyList.Items.Count;
-            int courseCount = 0;
-            ListViewItem selectedItem = null;
+            int shownEntryCount = 0;
+            ListViewItem topAnchorItem = null;
 
             // Suspend painting while the rows are replaced so the list is
             // redrawn once at the end.
@@ -676,7 +676,7 @@ namespace QuickClipboard
                     var entry = displayEntry.Entry;
                     if (entry != null)
                     {
-                        courseCount++;
+                        shownEntryCount++;
                     }
 
                     string sequenceText = displayEntry.Message != null
@@ -693,9 +693,9 @@ namespace QuickClipboard
                     {
                         item.Selected = true;
                     }
-                    if (preserveSelectedAnchor && Object.ReferenceEquals(entry, selectedAnchorEntry))
+                    if (restoreTopAnchor && ReferenceEquals(entry, topAnchorEntry))
                     {
-                        selectedItem = item;
+                        topAnchorItem = item;
                     }
                 }
             }
@@ -705,9 +705,9 @@ namespace QuickClipboard
                 _rebuildingList = false;
             }
 
-            if (selectedItem != null && _historyList.Items.Count > 0)
+            if (topAnchorItem != null && _historyList.Items.Count > 0)
             {
-                _historyList.TopItem = selectedItem;
+                _historyList.TopItem = topAnchorItem;
             }
             if (previousCount != _historyList.Items.Count)
             {
@@ -719,7 +719,7 @@ namespace QuickClipboard
             }
 
             _countLabel.Text = query.Length > 0
-                ? string.Format(_strings.CountFormat, courseCount, _allEntries.Count)
+                ? string.Format(_strings.CountFormat, shownEntryCount, _allEntries.Count)
                 : string.Format(_strings.CountSimpleFormat, _allEntries.Count);
             _clearButton.Enabled = _allEntries.Count > 0;
 
@@ -847,7 +847,7 @@ namespace QuickClipboard
             // refused.
             if (!entry.IsSequenceLocked && effectiveSequenceNumber.HasValue && !SequenceNumbering.IsLockable(effectiveSequenceNumber))
             {
-                ShowStatus(_strings.SequenceOneCannotLock);
+                ShowStatus(_strings.SequenceNotLockable);
                 return;
             }
 

@@ -32,7 +32,7 @@ namespace QuickClipboard
         private readonly Label _contentHeaderLabel;
         private readonly Button _compactModeButton;
         private readonly StableHistoryListView _historyList;
-        private readonly ImageList _historyRowHeight;
+        private readonly ImageList _historyRowHeightImageList;
         private readonly RichTextBox _detailBox;
         private readonly Label _detailTitle;
         private readonly Label _detailTypeLabel;
@@ -143,7 +143,7 @@ namespace QuickClipboard
         private ListViewItem _dropTargetItem;
         private bool _dropAfterTarget;
         private bool _paused;
-        private bool _responsiveLayoutApplied;
+        private bool _applyingResponsiveLayout;
         private bool _layoutRefreshQueued;
         private int _layoutDpi = 96;
         private string _currentPageKey;

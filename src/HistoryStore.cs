@@ -243,15 +243,15 @@ namespace QuickClipboard
                 {
                     // Setting the number an entry already has is a no-op and raises no Changed
                     // event.
-                    int target_number = sequenceNumber.Value;
-                    if (target.SequenceNumber.HasValue && target.SequenceNumber.Value == target_number)
+                    int targetNumber = sequenceNumber.Value;
+                    if (target.SequenceNumber.HasValue && target.SequenceNumber.Value == targetNumber)
                     {
                         return;
                     }
 
                     IList<QuickListEntry> snapshot = SequenceNumbering.BuildSnapshot(_entries, _entries.Count);
-                    bool target_occupied = false;
-                    bool target_locked = false;
+                    bool targetOccupied = false;
+                    bool targetLocked = false;
                     foreach (QuickListEntry item in snapshot)
                     {
                         if (item == null || item.Entry == null || object.ReferenceEquals(item.Entry, target))
@@ -259,20 +259,20 @@ namespace QuickClipboard
                             continue;
                         }
 
-                        if (item.SequenceNumber.HasValue && item.SequenceNumber.Value == target_number)
+                        if (item.SequenceNumber.HasValue && item.SequenceNumber.Value == targetNumber)
                         {
-                            target_occupied = true;
-                            target_locked = item.Entry.IsSequenceLocked;
+                            targetOccupied = true;
+                            targetLocked = item.Entry.IsSequenceLocked;
                             break;
                         }
                     }
 
-                    if (target_locked)
+                    if (targetLocked)
                     {
                         throw new InvalidOperationException("The target sequence number is locked.");
                     }
 
-                    if (target_occupied)
+                    if (targetOccupied)
                     {
                         HashSet<int> occupied = new HashSet<int>();
                         foreach (QuickListEntry item in snapshot)
@@ -288,27 +288,27 @@ namespace QuickClipboard
                             }
                         }
 
-                        occupied.Add(target_number);
-                        List<QuickListEntry> unlocked_to_move = new List<QuickListEntry>();
+                        occupied.Add(targetNumber);
+                        List<QuickListEntry> unlockedToMove = new List<QuickListEntry>();
                         foreach (QuickListEntry item in snapshot)
                         {
                             if (item != null && item.Entry != null &&
                                 !object.ReferenceEquals(item.Entry, target) &&
                                 !item.Entry.IsSequenceLocked &&
                                 item.SequenceNumber.HasValue &&
-                                item.SequenceNumber.Value >= target_number)
+                                item.SequenceNumber.Value >= targetNumber)
                             {
-                                unlocked_to_move.Add(item);
+                                unlockedToMove.Add(item);
                             }
                         }
 
-                        unlocked_to_move.Sort(delegate(QuickListEntry left, QuickListEntry right)
+                        unlockedToMove.Sort(delegate(QuickListEntry left, QuickListEntry right)
                         {
                             return left.SequenceNumber.Value.CompareTo(right.SequenceNumber.Value);
                         });
                         // Example: target 3 taken, unlocked entries at 3 and 4, locked at 5. The
                         // entry at 3 moves to 4, the entry at 4 skips 5 and moves to 6.
-                        foreach (QuickListEntry item in unlocked_to_move)
+                        foreach (QuickListEntry item in unlockedToMove)
                         {
                             int number = item.SequenceNumber.Value;
                             do
@@ -337,7 +337,7 @@ namespace QuickClipboard
                             continue;
                         }
 
-                        if (target_occupied && item.SequenceNumber.Value >= target_number)
+                        if (targetOccupied && item.SequenceNumber.Value >= targetNumber)
                         {
                             continue;
                         }
@@ -345,7 +345,7 @@ namespace QuickClipboard
                         updates[item.Entry] = item.SequenceNumber.Value;
                     }
 
-                    updates[target] = target_number;
+                    updates[target] = targetNumber;
                 }
 
                 foreach (KeyValuePair<ClipboardEntry, int?> update in updates)
@@ -360,8 +360,8 @@ namespace QuickClipboard
                 // When the target itself now holds 1 it is passed as null so it can still be
                 // picked; otherwise it is excluded so that number 1 goes to some other unlocked
                 // entry first.
-                ClipboardEntry promote = target.SequenceNumber == 1 ? null : target;
-                if (EnsureSequenceOnePresentNoLock(_entries, promote))
+                ClipboardEntry excludedCandidate = target.SequenceNumber == 1 ? null : target;
+                if (EnsureSequenceOnePresentNoLock(_entries, excludedCandidate))
                 {
                     changed = true;
                 }
@@ -459,28 +459,28 @@ namespace QuickClipboard
                     throw new InvalidOperationException("The reordered entry set is incomplete.");
                 }
 
-                HashSet<ClipboardEntry> expected_entries = new HashSet<ClipboardEntry>(unlockedInDisplayOrder);
-                List<ClipboardEntry> ordered_entries = new List<ClipboardEntry>();
+                HashSet<ClipboardEntry> expectedEntries = new HashSet<ClipboardEntry>(unlockedInDisplayOrder);
+                List<ClipboardEntry> orderedEntries = new List<ClipboardEntry>();
                 foreach (ClipboardEntry requestedEntry in orderedUnlockedEntries)
                 {
                     ClipboardEntry entry = _entries.Find(delegate(ClipboardEntry candidate)
                     {
                         return object.ReferenceEquals(candidate, requestedEntry);
                     });
-                    if (entry == null || entry.IsSequenceLocked || !expected_entries.Remove(entry))
+                    if (entry == null || entry.IsSequenceLocked || !expectedEntries.Remove(entry))
                     {
                         throw new InvalidOperationException("The reordered entry set is invalid.");
                     }
 
-                    ordered_entries.Add(entry);
+                    orderedEntries.Add(entry);
                 }
 
-                if (expected_entries.Count != 0)
+                if (expectedEntries.Count != 0)
                 {
                     throw new InvalidOperationException("The reordered entry set is incomplete.");
                 }
 
-                changed = CompactUnlockedSequenceNumbers(_entries, ordered_entries);
+                changed = CompactUnlockedSequenceNumbers(_entries, orderedEntries);
                 if (changed)
                 {
                     _changeVersion++;
@@ -975,24 +975,24 @@ namespace QuickClipboard
                     return left.SequenceNumber.Value.CompareTo(right.SequenceNumber.Value);
                 });
 
-                ClipboardEntry trim_target = null;
+                ClipboardEntry trimTarget = null;
                 for (int index = snapshot.Count - 1; index >= 0; index--)
                 {
                     ClipboardEntry candidate = snapshot[index].Entry;
                     if (candidate != null && !candidate.IsSequenceLocked &&
                         !object.ReferenceEquals(candidate, retainedEntry))
                     {
-                        trim_target = candidate;
+                        trimTarget = candidate;
                         break;
                     }
                 }
 
-                if (trim_target == null)
+                if (trimTarget == null)
                 {
                     break; // Only locked or retained entries remain.
                 }
 
-                entries.Remove(trim_target);
+                entries.Remove(trimTarget);
                 changed = true;
             }
 
@@ -1090,7 +1090,7 @@ namespace QuickClipboard
             }
 
             Dictionary<ClipboardEntry, int> assignments = new Dictionary<ClipboardEntry, int>();
-            int next_number = 1;
+            int nextNumber = 1;
             foreach (ClipboardEntry entry in orderedUnlockedEntries)
             {
                 if (entry == null || !unvisitedUnlocked.Remove(entry))
@@ -1098,19 +1098,19 @@ namespace QuickClipboard
                     throw new InvalidOperationException("The unlocked entry set is invalid.");
                 }
 
-                while (next_number <= MaximumSequenceNumber &&
-                       lockedSequenceNumbers.Contains(next_number))
+                while (nextNumber <= MaximumSequenceNumber &&
+                       lockedSequenceNumbers.Contains(nextNumber))
                 {
-                    next_number++;
+                    nextNumber++;
                 }
 
-                if (next_number > MaximumSequenceNumber)
+                if (nextNumber > MaximumSequenceNumber)
                 {
                     throw new InvalidOperationException("The sequence number range is exhausted.");
                 }
 
-                assignments.Add(entry, next_number);
-                next_number++;
+                assignments.Add(entry, nextNumber);
+                nextNumber++;
             }
 
             if (unvisitedUnlocked.Count != 0)

@@ -507,12 +507,12 @@ namespace QuickClipboard
                 }
 
                 var foreground = NativeMethods.GetForegroundWindow();
-                bool taskTarget;
+                bool canInject;
                 // No foreground window, or a window that TryCanInjectIntoWindow reports as not a
                 // target, gets the native paste unchanged. If that check itself fails,
                 // interception still proceeds.
                 if (foreground == IntPtr.Zero ||
-                    (NativeMethods.TryCanInjectIntoWindow(foreground, out taskTarget) && !taskTarget))
+                    (NativeMethods.TryCanInjectIntoWindow(foreground, out canInject) && !canInject))
                 {
                     return NativeMethods.CallNextHookEx(_hookHandle, nCode, wParam, lParam);
                 }

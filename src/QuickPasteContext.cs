@@ -772,7 +772,7 @@ namespace QuickClipboard {
                 if (_history.SetSequenceLocked(args.Entry, args.Locked) && args.Entry.SequenceNumber.HasValue) {
                     form.ShowStatus(string.Format(args.Locked ? _strings.SequenceLockedFormat : _strings.SequenceUnlockedFormat, args.Entry.SequenceNumber.Value));
                 } else if (args.Locked) {
-                    form.ShowStatus(_strings.SequenceOneCannotLock);
+                    form.ShowStatus(_strings.SequenceNotLockable);
                 }
             };
             form.HistoryOrderChangedRequested += delegate(object sender, HistoryOrderChangedEventArgs args) {
@@ -912,8 +912,8 @@ namespace QuickClipboard {
             }
             // A message is counted as viewed only once per run, and only if a visible form reports
             // it as shown.
-            bool shown = (_historyForm.Visible && _historyForm.HasAppMessageBetweenFiveAndSixForDiagnostics) ||
-                (_compactHistoryForm.Visible && _compactHistoryForm.HasAppMessageBetweenFiveAndSixForDiagnostics);
+            bool shown = (_historyForm.Visible && _historyForm.HasAppMessageBetweenFiveAndSix) ||
+                (_compactHistoryForm.Visible && _compactHistoryForm.HasAppMessageBetweenFiveAndSix);
             if (!shown) {
                 return;
             }

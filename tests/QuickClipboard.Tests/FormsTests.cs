@@ -113,11 +113,11 @@ namespace QuickClipboard.Tests
             using (CompactHistoryForm form = CreateCompactForm(CreateEntries(5)))
             {
                 form.ApplyAppMessage(message);
-                Assert.False(form.HasAppMessageBetweenFiveAndSixForDiagnostics);
+                Assert.False(form.HasAppMessageBetweenFiveAndSix);
                 form.RefreshEntries(ToQuickList(CreateEntries(6)));
-                Assert.True(form.HasAppMessageBetweenFiveAndSixForDiagnostics);
+                Assert.True(form.HasAppMessageBetweenFiveAndSix);
                 form.ApplyAppMessage(null);
-                Assert.False(form.HasAppMessageBetweenFiveAndSixForDiagnostics);
+                Assert.False(form.HasAppMessageBetweenFiveAndSix);
             }
         }
 
