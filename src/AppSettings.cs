@@ -15,10 +15,10 @@ namespace QuickClipboard
         internal const int MinimumHistoryEntries = 10;
         internal const int MaximumHistoryEntriesLimit = 100;
 
-        internal const string DefaultLanguage = "zh-CN";
+        internal const string DefaultLanguage = ChineseLanguage;
         internal const string ChineseLanguage = "zh-CN";
         internal const string EnglishLanguage = "en-US";
-        internal const string DefaultTheme = "light";
+        internal const string DefaultTheme = LightTheme;
         internal const string LightTheme = "light";
         internal const string DarkTheme = "dark";
 

@@ -502,18 +502,18 @@ namespace QuickClipboard
             _inlineMaximumEntriesBox.Increment = 5;
             // _settings.MaximumHistoryEntries must lie within 10–100, or setting Value throws
             // ArgumentOutOfRangeException.
-            _inlineMaximumEntriesBox.Minimum = 10;
-            _inlineMaximumEntriesBox.Maximum = 100;
+            _inlineMaximumEntriesBox.Minimum = AppSettings.MinimumHistoryEntries;
+            _inlineMaximumEntriesBox.Maximum = AppSettings.MaximumHistoryEntriesLimit;
             _inlineMaximumEntriesBox.Value = _settings.MaximumHistoryEntries;
 
             _inlineLanguageBox = CreateSettingsComboBox(_strings.Language);
-            _inlineLanguageBox.Items.Add(new SettingsOption { Value = "zh-CN", DisplayName = _strings.ChineseSimplified });
-            _inlineLanguageBox.Items.Add(new SettingsOption { Value = "en-US", DisplayName = _strings.EnglishUnitedStates });
+            _inlineLanguageBox.Items.Add(new SettingsOption { Value = AppSettings.ChineseLanguage, DisplayName = _strings.ChineseSimplified });
+            _inlineLanguageBox.Items.Add(new SettingsOption { Value = AppSettings.EnglishLanguage, DisplayName = _strings.EnglishUnitedStates });
             SelectSettingsOption(_inlineLanguageBox, _settings.Language);
 
             _inlineThemeBox = CreateSettingsComboBox(_strings.Appearance);
-            _inlineThemeBox.Items.Add(new SettingsOption { Value = "light", DisplayName = _strings.LightTheme });
-            _inlineThemeBox.Items.Add(new SettingsOption { Value = "dark", DisplayName = _strings.DarkTheme });
+            _inlineThemeBox.Items.Add(new SettingsOption { Value = AppSettings.LightTheme, DisplayName = _strings.LightTheme });
+            _inlineThemeBox.Items.Add(new SettingsOption { Value = AppSettings.DarkTheme, DisplayName = _strings.DarkTheme });
             SelectSettingsOption(_inlineThemeBox, _settings.Theme);
 
             var logoSelector = new TableLayoutPanel

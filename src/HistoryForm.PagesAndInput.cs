@@ -90,8 +90,8 @@ namespace QuickClipboard
             }
 
             int maximumEntries = decimal.ToInt32(_inlineMaximumEntriesBox.Value);
-            string language = GetSettingsOptionValue(_inlineLanguageBox, "zh-CN");
-            string theme = GetSettingsOptionValue(_inlineThemeBox, "light");
+            string language = GetSettingsOptionValue(_inlineLanguageBox, AppSettings.DefaultLanguage);
+            string theme = GetSettingsOptionValue(_inlineThemeBox, AppSettings.DefaultTheme);
             // When a subscriber exists, it receives the values and this method leaves _settings
             // untouched. Only without a subscriber does the form apply, normalize and save the
             // settings itself.

@@ -21,9 +21,9 @@ namespace QuickClipboard
     {
         internal event EventHandler Changed;
 
-        internal const int MaximumEntries = 100;
+        internal const int MaximumEntries = AppSettings.MaximumHistoryEntriesLimit;
         internal const int MaximumTextLength = 1024 * 1024;
-        private const int DefaultMaximumEntries = 30;
+        private const int DefaultMaximumEntries = AppSettings.DefaultMaximumHistoryEntries;
         private const int MaximumSequenceNumber = 9999999;
         private readonly string _historyPath;
         private readonly object _syncRoot = new object();

@@ -25,7 +25,7 @@ namespace QuickClipboard
         internal bool ShouldSuppressKeyDown(int virtualKey)
         {
             return _consumed
-                && (virtualKey == 0x56 || (_triggerVirtualKey != 0 && virtualKey == _triggerVirtualKey));
+                && (virtualKey == NativeMethods.VK_V || (_triggerVirtualKey != 0 && virtualKey == _triggerVirtualKey));
         }
 
         internal bool ResetIfReleased(bool controlDown, bool vDown, bool triggerDown)

@@ -42,7 +42,7 @@ namespace QuickClipboard
         private readonly System.Drawing.Font _previewFont;
         private readonly List<Panel> _cards = new List<Panel>();
         private IList<QuickListEntry> _entries = new List<QuickListEntry>();
-        private AppStringSet _strings = AppStrings.ForLanguage("zh-CN");
+        private AppStringSet _strings = AppStrings.ForLanguage(AppSettings.DefaultLanguage);
         private Pen _borderPen;
         private IntPtr _targetWindow;
         private int _selectedIndex;
@@ -78,7 +78,7 @@ namespace QuickClipboard
             _entryPanel.Dock = DockStyle.Fill;
             _entryPanel.FlowDirection = FlowDirection.TopDown;
             _entryPanel.Margin = Padding.Empty;
-            _entryPanel.Padding = new Padding(8);
+            _entryPanel.Padding = new Padding(LogicalOuterPadding);
             _entryPanel.WrapContents = false;
             _entryPanel.HandleCreated += delegate { UiTheme.ApplyNativeControlTheme(_entryPanel.Handle); };
             Controls.Add(_entryPanel);

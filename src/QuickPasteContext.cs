@@ -126,13 +126,13 @@ namespace QuickClipboard {
             _clipboardOperationTimer.Interval = 10;
             _clipboardOperationTimer.Tick += delegate { AdvanceClipboardOperation(); };
             _longPressTimer = new Timer();
-            _longPressTimer.Interval = 520;
+            _longPressTimer.Interval = KeyboardHook.LongPressMilliseconds;
             _longPressTimer.Tick += delegate {
                 _longPressTimer.Stop();
                 _keyboardHook.TryOpenLongPressMenu();
             };
             _copyLongPressTimer = new Timer();
-            _copyLongPressTimer.Interval = 360;
+            _copyLongPressTimer.Interval = KeyboardHook.CopyLongPressMilliseconds;
             _copyLongPressTimer.Tick += delegate {
                 _copyLongPressTimer.Stop();
                 _keyboardHook.TryOpenCopyLockMenu();
