@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Collections.Concurrent;
-using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
-using System.Security.Principal;
 using System.Text;
-using System.Windows.Forms;
 
 namespace QuickClipboard
 {
