@@ -191,8 +191,7 @@ namespace QuickClipboard
 
 			_stopEvent.Set();
 			SignalRequest();
-			bool stopped = _workerThread.Join(2000);
-			if (stopped)
+			if (_workerThread.Join(2000))
 			{
 				IDisposable disposable = _reader as IDisposable;
 				if (disposable != null)

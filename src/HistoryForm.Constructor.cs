@@ -520,7 +520,7 @@ namespace QuickClipboard
             _detailTypeLabel.Margin = Padding.Empty;
             _detailTypeLabel.MinimumSize = new Size(48, 26);
             _detailTypeLabel.Padding = new Padding(8, 4, 8, 4);
-            _detailTypeLabel.Text = String.Empty;
+            _detailTypeLabel.Text = string.Empty;
             _detailTypeLabel.TextAlign = ContentAlignment.MiddleCenter;
             _detailTypeLabel.Visible = false;
             _detailTypeLabel.SizeChanged += (sender, args) =>
@@ -579,7 +579,7 @@ namespace QuickClipboard
             _statusLabel.Font = UiTheme.CreateFont(8.8F, FontStyle.Regular);
             _statusLabel.ForeColor = UiTheme.Status;
             _statusLabel.Padding = new Padding(12, 0, 8, 0);
-            _statusLabel.Text = String.Empty;
+            _statusLabel.Text = string.Empty;
             _statusLabel.TextAlign = ContentAlignment.MiddleLeft;
             _actionButtons = new FlowLayoutPanel();
             _actionButtons.AutoSize = true;

@@ -301,8 +301,7 @@ namespace QuickClipboard
                 string text = string.Empty;
                 if (index < args.Item.SubItems.Count)
                 {
-                    ListViewItem.ListViewSubItem subItem = args.Item.SubItems[index];
-                    text = subItem.Text;
+                    text = args.Item.SubItems[index].Text;
                 }
 
                 DrawHistoryCell(args.Graphics, args.Item, index, text, cellBounds);
@@ -333,8 +332,7 @@ namespace QuickClipboard
                 Math.Max(1, item.Bounds.Height));
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
-            Color fallback = Color.FromArgb(138, 143, 152);
-            Color color = ResolveAppMessageColor(message, fallback);
+            Color color = ResolveAppMessageColor(message, Color.FromArgb(138, 143, 152));
             using (SolidBrush brush = new SolidBrush(color))
             {
                 graphics.FillRectangle(brush, rowBounds);

@@ -592,12 +592,10 @@ namespace QuickClipboard
                     Math.Max(0f, ClientSize.Height - 1f));
                 // Pressed and hovered share the Selection fill; the Primary outline drawn below is
                 // the other hover cue.
-                Color fill = _pressed ? UiTheme.Selection :
-                    _hovered ? UiTheme.Selection : UiTheme.PrimarySoft;
+                Color fill = _pressed || _hovered ? UiTheme.Selection : UiTheme.PrimarySoft;
                 // A radius of half the height makes a pill shape, with 2 as the floor for very
                 // short buttons.
-                float r = Math.Max(2f, rect.Height / 2f);
-                using (GraphicsPath path = UiTheme.CreateRoundedPath(rect, r))
+                using (GraphicsPath path = UiTheme.CreateRoundedPath(rect, Math.Max(2f, rect.Height / 2f)))
                 using (Brush brush = new SolidBrush(fill))
                 {
                     args.Graphics.FillPath(brush, path);
@@ -733,7 +731,7 @@ namespace QuickClipboard
             protected override void OnRenderSeparator(ToolStripSeparatorRenderEventArgs args)
             {
                 Rectangle bounds = args.Item.ContentRectangle;
-                int y = bounds.Top + (args.Item.ContentRectangle.Height / 2);
+                int y = bounds.Top + (bounds.Height / 2);
                 using (Pen pen = new Pen(UiTheme.Border))
                 {
                     // The line stops 12 px from both ends; Max(12) keeps it from running backwards

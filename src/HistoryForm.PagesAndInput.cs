@@ -862,8 +862,7 @@ namespace QuickClipboard
                 }
 
                 // When the drop would keep the current order, no event is raised.
-                List<ClipboardEntry> currentEntries = BuildUnlockedDisplayOrder();
-                if (EntryOrdersMatch(currentEntries, reorderedEntries))
+                if (EntryOrdersMatch(BuildUnlockedDisplayOrder(), reorderedEntries))
                 {
                     return;
                 }

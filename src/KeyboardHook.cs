@@ -185,11 +185,7 @@ namespace QuickClipboard
 
         internal void HandleOutsidePointerInput()
         {
-            if (_state == SessionState.PendingV)
-            {
-                _state = SessionState.ConsumedAwaitVUp;
-            }
-            else if (_state == SessionState.MenuShown)
+            if (_state == SessionState.PendingV || _state == SessionState.MenuShown)
             {
                 _state = SessionState.ConsumedAwaitVUp;
             }

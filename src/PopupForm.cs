@@ -38,8 +38,8 @@ namespace QuickClipboard
 
         private readonly FlowLayoutPanel _entryPanel;
         private readonly Timer _closeTimer;
-        private readonly System.Drawing.Font _badgeFont;
-        private readonly System.Drawing.Font _previewFont;
+        private readonly Font _badgeFont;
+        private readonly Font _previewFont;
         private readonly List<Panel> _cards = new List<Panel>();
         private IList<QuickListEntry> _entries = new List<QuickListEntry>();
         private AppStringSet _strings = AppStrings.ForLanguage(AppSettings.DefaultLanguage);
@@ -161,8 +161,7 @@ namespace QuickClipboard
                 Width,
                 Height,
                 SwpNoActivate | SwpShowWindow);
-            _closeTimer.Stop();
-            _closeTimer.Start();
+            RestartCloseTimer();
         }
 
         internal void ApplyStrings(AppStringSet strings)
@@ -313,8 +312,7 @@ namespace QuickClipboard
                 int capturedIndex = index;
                 QuickListEntry item = _entries[index];
                 Panel card = CreateCard(item, index == _entries.Count - 1);
-                EventHandler chooseHandler = delegate { ChooseIndex(capturedIndex); };
-                AttachClickHandler(card, chooseHandler);
+                AttachClickHandler(card, delegate { ChooseIndex(capturedIndex); });
                 _cards.Add(card);
                 _entryPanel.Controls.Add(card);
             }
@@ -336,15 +334,13 @@ namespace QuickClipboard
 
         private Panel CreateCard(QuickListEntry item, bool isLast)
         {
-            const int logicalCardHeight = LogicalCardHeight;
-            const int logicalCardGap = LogicalCardGap;
             const int logicalBadgeWidth = 34;
             const int logicalBadgeHeight = 28;
             const int logicalBadgeLeft = 10;
             const int logicalPreviewLeft = 54;
             const int logicalTrailingPadding = 10;
-            int cardHeight = ScaleValue(logicalCardHeight);
-            int cardGap = ScaleValue(logicalCardGap);
+            int cardHeight = ScaleValue(LogicalCardHeight);
+            int cardGap = ScaleValue(LogicalCardGap);
             int badgeWidth = ScaleValue(logicalBadgeWidth);
             int badgeHeight = ScaleValue(logicalBadgeHeight);
             int badgeLeft = ScaleValue(logicalBadgeLeft);
@@ -409,8 +405,7 @@ namespace QuickClipboard
         {
             for (int index = 0; index < _cards.Count; index++)
             {
-                Panel card = _cards[index];
-                card.BackColor = index == _selectedIndex ? UiTheme.PrimarySoft : UiTheme.Surface;
+                _cards[index].BackColor = index == _selectedIndex ? UiTheme.PrimarySoft : UiTheme.Surface;
             }
         }
 
@@ -449,7 +444,7 @@ namespace QuickClipboard
                 }
                 int? stableSequenceNumber = SequenceNumbering.IsValid(item.SequenceNumber)
                     && assigned.Add(item.SequenceNumber.Value)
-                    ? item.SequenceNumber : (int?)null;
+                    ? item.SequenceNumber : null;
                 result.Add(new QuickListEntry(
                     item.Entry,
                     stableSequenceNumber));
@@ -484,8 +479,8 @@ namespace QuickClipboard
 
         private static int CompareBySequenceNumber(QuickListEntry left, QuickListEntry right)
         {
-            int? leftSequence = left == null ? (int?)null : left.SequenceNumber;
-            int? rightSequence = right == null ? (int?)null : right.SequenceNumber;
+            int? leftSequence = left == null ? null : left.SequenceNumber;
+            int? rightSequence = right == null ? null : right.SequenceNumber;
             if (leftSequence.HasValue && rightSequence.HasValue)
             {
                 return leftSequence.Value.CompareTo(rightSequence.Value);

@@ -666,8 +666,7 @@ namespace QuickClipboard {
             // way.
             NativeMethods.SetForegroundWindow(operation.TargetWindow);
             if (!NativeMethods.SendPasteShortcut()) {
-                int error = Marshal.GetLastWin32Error();
-                AppLog.Write("SendInput failed with error " + error, null);
+                AppLog.Write("SendInput failed with error " + Marshal.GetLastWin32Error(), null);
                 ShowNotification(_strings.CopiedWithoutAutomaticPasteTitle, _strings.ElevatedTargetMessage, ToolTipIcon.Warning);
             }
             var entry = operation.Entry;
@@ -852,7 +851,6 @@ namespace QuickClipboard {
             Post(new MethodInvoker(delegate {
                 RecreateHistoryForm(showReplacement, pageKey, windowBounds, windowState, persisted);
             }));
-            return;
         }
 
         private void RecreateHistoryForm(bool showWindow, string pageKey, Rectangle windowBounds, FormWindowState windowState, bool settingsPersisted) {
